@@ -4,16 +4,6 @@ using System.Collections.Generic;
 namespace WordOllama.Models
 {
     /// <summary>
-    /// 对话消息角色
-    /// </summary>
-    public enum ChatRole
-    {
-        User,
-        Assistant,
-        System
-    }
-
-    /// <summary>
     /// 对话消息模型
     /// </summary>
     public class ChatMessage : ObservableModel
