@@ -726,6 +726,8 @@ namespace WordOllama.NewUI
             {
                 SharedSettings.AIMode = "ChatGPT";
             }
+            // The inverse of the LangMode mapping used on load; "默认" (index 0) loads back as 0.
+            SharedSettings.LanguageMode = LangMode.SelectedIndex switch { 1 => "Chinese", 2 => "English", 3 => "Auto", _ => "Default" };
             SharedSettings.OllamaEndPoint = OllamaEndPoint.Text;
             // Convert.ToInt32 throws on empty or non-numeric text. Nothing here catches it, and
             // the settings assigned above stay changed in memory without SaveSettings being

@@ -160,21 +160,33 @@ namespace WordOllama.ViewModels
             return response;
         }
 
+        /// <summary>The folder CreateHTML saves its apps in.</summary>
+        private static string HtmlsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama", "HTMLS");
+
         private void SaveHtml()
         {
+            Directory.CreateDirectory(HtmlsFolder);
+            File.WriteAllText(Path.Combine(HtmlsFolder, FileName + ".html"), GeneratedHtml);
+            LoadSavedFiles();
             StatusMessage = Properties.Resources.保存成功;
         }
 
         private void RunHtml()
         {
+            // 与 CreateHTML 的运行按钮相同：在 WebView 窗口中显示生成的页面
+            var webViewWindow = new WordOllama.NewUI.WebViewWindow();
+            webViewWindow.UpdateWebView(GeneratedHtml);
+            webViewWindow.Show();
         }
 
         private void DeleteFile()
         {
+            File.Delete(Path.Combine(HtmlsFolder, FileName + ".html"));
+            LoadSavedFiles();
         }
 
         /// <summary>
-        /// Lists bare .html file names from LocalApplicationData\WordOllama\HTMLApps. If the folder
+        /// Lists bare .html file names from LocalApplicationData\WordOllama\HTMLS. If the folder
         /// does not exist, the list is left untouched. Errors are ignored, so the list stays as far
         /// as it got.
         /// </summary>
@@ -182,8 +194,7 @@ namespace WordOllama.ViewModels
         {
             try
             {
-                string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string htmlAppsFolder = Path.Combine(appDataPath, "WordOllama", "HTMLApps");
+                string htmlAppsFolder = HtmlsFolder;
 
                 if (Directory.Exists(htmlAppsFolder))
                 {

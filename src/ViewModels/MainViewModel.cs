@@ -39,6 +39,7 @@ namespace WordOllama.ViewModels
 
             TranslateToChineseCommand = new RelayCommand(async () => await QuickTranslateAsync("中文"), null);
             TranslateToEnglishCommand = new RelayCommand(async () => await QuickTranslateAsync("英文"), null);
+            TranslateToLanguageCommand = new RelayCommand(async () => await QuickTranslateAsync(_appSettings.SelectedLanguage), null);
         }
 
         public async System.Threading.Tasks.Task QuickTranslateAsync(string targetLanguage)
