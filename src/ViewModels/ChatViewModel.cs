@@ -11,7 +11,7 @@ namespace WordOllama.ViewModels
     /// View model for the chat panel; the whole Messages history is sent to the model on each send,
     /// so the conversation carries context until it is cleared.
     /// </summary>
-    public class ChatViewModel : ViewModelBase
+    public class ChatViewModel : ObservableModel
     {
         private readonly AiProviderConfig _aiConfig;
 

@@ -9,7 +9,7 @@ namespace WordOllama.ViewModels
     /// View model for the page-builder panel. It holds the plain-language request, the HTML pulled
     /// out of the model's reply, and a status line for binding.
     /// </summary>
-    public class HtmlCreatorViewModel : ViewModelBase
+    public class HtmlCreatorViewModel : Models.ObservableModel
     {
         private string _userRequirement = "";
         public string UserRequirement

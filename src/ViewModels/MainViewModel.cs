@@ -9,7 +9,7 @@ namespace WordOllama.ViewModels
     /// Main pane view model. It runs quick translation of the Word selection and shows which model
     /// is active.
     /// </summary>
-    public class MainViewModel : ViewModelBase
+    public class MainViewModel : ObservableModel
     {
         private readonly AiProviderConfig _aiConfig;
         private readonly AppSettings _appSettings;

@@ -6,7 +6,7 @@ namespace WordOllama.ViewModels
     /// <summary>
     /// View model for the translator panel; the target language is put into the prompt as given.
     /// </summary>
-    public class TranslatorViewModel : ViewModelBase
+    public class TranslatorViewModel : Models.ObservableModel
     {
         private string _sourceText = "";
         public string SourceText

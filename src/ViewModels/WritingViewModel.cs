@@ -7,7 +7,7 @@ namespace WordOllama.ViewModels
     /// View model for the writing tools; every action sends SourceText with a fixed instruction
     /// prompt and shows the reply in ResultText.
     /// </summary>
-    public class WritingViewModel : ViewModelBase
+    public class WritingViewModel : Models.ObservableModel
     {
         private string _sourceText = "";
         public string SourceText
