@@ -49,7 +49,8 @@ namespace WordOllama.lib.Tools
                 return $"[错误] 未找到包含 \"{query}\" 的标题。请使用 get_document_outline() 查看可用标题。";
             }
 
-            int startPos = range.Start;
+            // The clause starts at the paragraph holding the match, not at the match inside it.
+            int startPos = range.Paragraphs[1].Range.Start;
 
             // Determine this heading's outline level
             int headingLevel = 0;
@@ -62,7 +63,7 @@ namespace WordOllama.lib.Tools
                 // The found text is not a heading; find nearest heading before it
                 int targetPos = range.Paragraphs[1].Range.Start;
                 // If no heading precedes the match, level 9 is kept and startPos remains at the
-                // match.
+                // match's paragraph.
                 headingLevel = 9; // default
                 for (int j = doc.Paragraphs.Count; j >= 1; j--)
                 {

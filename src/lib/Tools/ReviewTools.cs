@@ -441,9 +441,9 @@ namespace WordOllama.lib.Tools
             // 插入新条款（在目标位置的末尾添加）
             int endPos = doc.Paragraphs[insertPos].Range.End - 1; // 不含段尾符
             Word.Range insertRange = doc.Range(endPos, endPos);
-            // The leading return closes the existing paragraph and the trailing one ends the new
-            // clause, so a clause with internal returns becomes several paragraphs.
-            insertRange.InsertAfter("\r" + newClause + "\r");
+            // The leading return closes the existing paragraph and the paragraph's own mark ends the
+            // new clause, so a clause with internal returns becomes several paragraphs.
+            insertRange.InsertAfter("\r" + newClause);
 
             DocumentAgent.FocusOnRange(insertRange, app);
             return $"成功在 \"{targetHeading}\" 条款之后插入新条款。";
