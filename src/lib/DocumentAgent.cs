@@ -675,12 +675,13 @@ If the task is completed, set action to ""finish"" and done to true.";
         // ============================================================
         private ToolCallInfo? ParseToolCall(string response)
         {
-            // 格式: [TOOL_CALL]\nname: xxx\narguments: {...}
-            if (!response.StartsWith("[TOOL_CALL]")) return null;
+            // 格式: [TOOL_CALL]\nname: xxx\narguments: {...}，标记前可有思考文字（见 ExtractThoughtFromToolResponse）
+            int marker = response.IndexOf("[TOOL_CALL]");
+            if (marker < 0) return null;
 
             try
             {
-                var lines = response.Split('\n');
+                var lines = response.Substring(marker).Split('\n');
                 string name = null;
                 string argsJson = null;
 
