@@ -35,7 +35,7 @@ namespace WordOllama.Tests
         [InlineData(false, "read_clause", "{'heading_title':'保密'}", "=【第1条 保密】\n「秘密」是指甲方信息，见第1条。", null)]
         [InlineData(false, "insert_at_cursor", "{'text':'首','new_paragraph':false}", "已在光标位置插入文本", "第1条>首")]
         [InlineData(false, "replace_paragraph", "{'paragraph_index':4,'new_text':'无违约金。'}", "成功替换段落 4", "违约金30%>无违约金")]
-        [InlineData(false, "find_replace", "{'find_text':'甲方','replace_text':'买方'}", "共替换 1 处", "甲方>买方")]
+        [InlineData(false, "find_replace", "{'find_text':'甲方','replace_text':'甲方公司'}", "共替换 1 处", "甲方>甲方公司")]
         [InlineData(false, "insert_text_at_end", "{'text':'附则'}", "成功在文档末尾插入文本", "30%。>30%。|附则")]
         [InlineData(false, "search_text", "{'keyword':'违约'}", "段落 3: 第2条 违约\n段落 4: 违约金30%。", null)]
         [InlineData(false, "get_doc_overview", "{}", "文档共 4 段", null)]

@@ -175,6 +175,19 @@ namespace WordOllama.Tests
         }
 
         [Fact]
+        public void HtmlCreator_SavesListsAndDeletesInCreateHtmlsFolder()
+        {
+            var vm = new HtmlCreatorViewModel { GeneratedHtml = "<p>z</p>", FileName = "clock" };
+            string file = Path.Combine(TestEnv.AppData, "WordOllama", "HTMLS", "clock.html");
+            vm.SaveCommand.Execute(null);
+            Assert.Equal("<p>z</p>", File.ReadAllText(file));
+            Assert.Contains("clock.html", vm.SavedFiles);
+            vm.DeleteCommand.Execute(null);
+            Assert.False(File.Exists(file));
+            Assert.DoesNotContain("clock.html", vm.SavedFiles);
+        }
+
+        [Fact]
         public async Task Chat_SendsTheHistoryToEitherProvider()
         {
             var provider = new AiProviderConfig();

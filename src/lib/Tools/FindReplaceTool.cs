@@ -55,14 +55,9 @@ namespace WordOllama.lib.Tools
                 range.Find.Wrap = Word.WdFindWrap.wdFindContinue;
 
                 int count = 0;
-                // This first Execute uses the Find settings set above.
+                // One Execute with the Find settings set above. A second replace-all would replace
+                // again inside replacements that contain the find text.
                 range.Find.Execute(Replace: Word.WdReplace.wdReplaceAll);
-                // This second Execute passes every option explicitly and uses the same find and
-                // replace text.
-                range.Find.Execute(FindText: findText, MatchCase: matchCase, MatchWholeWord: false,
-                    MatchWildcards: false, MatchSoundsLike: false, MatchAllWordForms: false, Forward: true,
-                    Wrap: Word.WdFindWrap.wdFindContinue, Format: false, ReplaceWith: replaceText,
-                    Replace: Word.WdReplace.wdReplaceAll);
 
                 // Count occurrences of the replacement text
                 var verifyRange = doc.Range();
