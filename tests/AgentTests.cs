@@ -147,7 +147,7 @@ namespace WordOllama.Tests
 
         /// <summary>A real MCP server (npm @modelcontextprotocol/server-filesystem) listed and called as an agent tool.</summary>
         [Fact]
-        public void McpServerToolIsListedAndCalledThroughTheAgent()
+        public async System.Threading.Tasks.Task McpServerToolIsListedAndCalledThroughTheAgent()
         {
             string shared = Path.Combine(TestEnv.AppData, "mcp-shared");
             Directory.CreateDirectory(shared);
@@ -161,7 +161,7 @@ namespace WordOllama.Tests
                 new JObject { ["name"] = "broken", ["command"] = "no-such-mcp-server", ["args"] = "" }
             }.ToString());
 
-            var manager = McpToolManager.LoadConfigAndConnectAsync().Result;
+            var manager = await McpToolManager.LoadConfigAndConnectAsync();
             var agent = new DocumentAgent(null);
             agent.SetMcpManager(manager);
             var tool = agent.ToolRegistry.GetTool("read_text_file");
