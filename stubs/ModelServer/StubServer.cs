@@ -223,7 +223,7 @@ namespace ModelServer
             var tools = json["tools"] as JArray;
             var think = json["think"];
             if (!Known(model)) { Send(res, 404, new JObject { ["error"] = $"model \"{model}\" not found, try pulling it first" }); return; }
-            if (tools?.Count > 0 && model.Contains("notools")) { Send(res, 400, new JObject { ["error"] = $"registry.ollama.ai/library/{model} does not support tools" }); return; }
+            if (tools?.Count > 0 && model.Contains("notools")) { Send(res, 400, new JObject { ["error"] = $"{model} does not support tools" }); return; }
             bool thinking = think != null && think.Type != JTokenType.Null && (think.Type != JTokenType.Boolean || (bool)think);
             if (thinking && model.Contains("nothink")) { Send(res, 400, new JObject { ["error"] = $"\"{model}\" does not support thinking" }); return; }
 
@@ -254,7 +254,7 @@ namespace ModelServer
             string auth = req.Headers["Authorization"] ?? "";
             if (!auth.StartsWith("Bearer ") || auth.Length <= 7) { Send(res, 401, OpenAIError("missing API key", "invalid_request_error")); return; }
             if (!Known(model) && !Known(model + ":latest")) { Send(res, 404, OpenAIError($"model \"{model}\" not found", "invalid_request_error")); return; }
-            if (tools?.Count > 0 && model.Contains("notools")) { Send(res, 400, OpenAIError($"registry.ollama.ai/library/{model} does not support tools", "api_error")); return; }
+            if (tools?.Count > 0 && model.Contains("notools")) { Send(res, 400, OpenAIError($"{model} does not support tools", "api_error")); return; }
 
             var turn = LastUserTurn(json["messages"] as JArray);
             var message = new JObject { ["role"] = "assistant", ["content"] = Reply(model, turn) };
