@@ -174,6 +174,18 @@ namespace WordOllama.Tests
         }
 
         [Fact]
+        public void ResourcesReadByXStaticArePublic()
+        {
+            // AgentWindow and CreateHTML read these through x:Static, which finds public static members only.
+            foreach (string key in new[] { "Agent_WindowStart", "Common_Begin" })
+            {
+                var property = typeof(Properties.Resources).GetProperty(key, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                Assert.True(typeof(Properties.Resources).IsPublic);
+                Assert.False(string.IsNullOrEmpty((string)property.GetValue(null)));
+            }
+        }
+
+        [Fact]
         public void CheckpointFileIsLoaded()
         {
             string path = Path.Combine(TestEnv.AppData, "WordOllama", "agent_checkpoint.json");

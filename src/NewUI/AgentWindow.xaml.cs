@@ -131,6 +131,7 @@ namespace WordOllama.NewUI
                 // 先更新UI状态
                 btnStart.Content = WordOllama.Properties.Resources.Agent_BtnResponding;
                 btnStart.IsEnabled = false;
+                btnCancel.IsEnabled = true;
                 lblStatus.Text = WordOllama.Properties.Resources.Agent_AnswerReceived;
                 
                 // 然后发送响应
@@ -201,7 +202,7 @@ namespace WordOllama.NewUI
                 }
             }
 
-            Globals.Ribbons.Ribbon1.ShowNotification(WordOllama.Properties.Resources.Agent_NotifStart, 2000);
+            if (!SharedSettings.SuppressAgentNotifications) Globals.Ribbons.Ribbon1.ShowNotification(WordOllama.Properties.Resources.Agent_NotifStart, 2000);
 
 
             // Wire up events
@@ -241,15 +242,16 @@ namespace WordOllama.NewUI
                 lstLog.ScrollIntoView(lstLog.Items[lstLog.Items.Count - 1]);
             });
             // Converts progress to the bar's 0 to 100 range, for example 3 of 12 steps gives 25.
+            // With unlimited rounds the total is 0 and the bar is left as it is.
             _agent.ProgressChanged += (current, total) =>
-                Dispatcher.Invoke(() => progressBar.Value = (double)current / total * 100);
+                Dispatcher.Invoke(() => { if (total > 0) progressBar.Value = (double)current / total * 100; });
 
             _agent.ResultReady += summary =>
             {
                 Dispatcher.Invoke(() =>
                 {
                     txtFinalResult.Text = WordOllama.Properties.Resources.Agent_ResultPrefix + summary;
-                    Globals.Ribbons.Ribbon1.ShowNotification(WordOllama.Properties.Resources.Agent_NotifDone, 3000);
+                    if (!SharedSettings.SuppressAgentNotifications) Globals.Ribbons.Ribbon1.ShowNotification(WordOllama.Properties.Resources.Agent_NotifDone, 3000);
                     btnStart.Content = WordOllama.Properties.Resources.Agent_WindowStart;
 
                     // Ask user to review diff
@@ -295,7 +297,7 @@ namespace WordOllama.NewUI
             catch (OperationCanceledException)
             {
                 lblStatus.Text = WordOllama.Properties.Resources.Agent_WindowCancelled;
-                Globals.Ribbons.Ribbon1.ShowNotification(WordOllama.Properties.Resources.Agent_NotifCancelled, 2000);
+                if (!SharedSettings.SuppressAgentNotifications) Globals.Ribbons.Ribbon1.ShowNotification(WordOllama.Properties.Resources.Agent_NotifCancelled, 2000);
                 _isWaitingForResponse = false;
                 btnStart.Content = WordOllama.Properties.Resources.Agent_WindowStart;
                 // After cancellation the agent is handed a cancel reply, in case it is still

@@ -17,7 +17,7 @@ namespace WordOllama.Properties {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class Resources {
+    public class Resources {
 
         private static global::System.Resources.ResourceManager resourceMan;
 
@@ -31,7 +31,7 @@ namespace WordOllama.Properties {
         ///   返回此类使用的缓存的 ResourceManager 实例。
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Resources.ResourceManager ResourceManager {
+        public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
                     global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("WordOllama.Properties.Resources", typeof(Resources).Assembly);
@@ -46,7 +46,7 @@ namespace WordOllama.Properties {
         ///   使用此强类型资源类的所有资源查找执行重写。
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Globalization.CultureInfo Culture {
+        public static global::System.Globalization.CultureInfo Culture {
             get {
                 return resourceCulture;
             }
@@ -58,7 +58,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 AI工作中… 的本地化字符串。
         /// </summary>
-        internal static string AI工作中 {
+        public static string AI工作中 {
             get {
                 return ResourceManager.GetString("AI工作中", resourceCulture);
             }
@@ -67,7 +67,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 AI空闲中 的本地化字符串。
         /// </summary>
-        internal static string AI空闲中 {
+        public static string AI空闲中 {
             get {
                 return ResourceManager.GetString("AI空闲中", resourceCulture);
             }
@@ -76,7 +76,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 已收到您的回答，继续执行… 的本地化字符串。
         /// </summary>
-        internal static string Agent_AnswerReceived {
+        public static string Agent_AnswerReceived {
             get {
                 return ResourceManager.GetString("Agent_AnswerReceived", resourceCulture);
             }
@@ -85,7 +85,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 🤖 AI 提问：{0} 的本地化字符串。
         /// </summary>
-        internal static string Agent_AskLog {
+        public static string Agent_AskLog {
             get {
                 return ResourceManager.GetString("Agent_AskLog", resourceCulture);
             }
@@ -94,7 +94,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请在下方输入框回答（Ctrl+Enter 发送） 的本地化字符串。
         /// </summary>
-        internal static string Agent_AskPrompt {
+        public static string Agent_AskPrompt {
             get {
                 return ResourceManager.GetString("Agent_AskPrompt", resourceCulture);
             }
@@ -103,7 +103,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 回复中… 的本地化字符串。
         /// </summary>
-        internal static string Agent_BtnResponding {
+        public static string Agent_BtnResponding {
             get {
                 return ResourceManager.GetString("Agent_BtnResponding", resourceCulture);
             }
@@ -112,7 +112,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 [用户取消了任务] 的本地化字符串。
         /// </summary>
-        internal static string Agent_CancelResponse {
+        public static string Agent_CancelResponse {
             get {
                 return ResourceManager.GetString("Agent_CancelResponse", resourceCulture);
             }
@@ -121,7 +121,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 ⏹️ 任务已取消 的本地化字符串。
         /// </summary>
-        internal static string Agent_Cancelled {
+        public static string Agent_Cancelled {
             get {
                 return ResourceManager.GetString("Agent_Cancelled", resourceCulture);
             }
@@ -130,7 +130,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 检测到上次 Agent 任务未完成，是否恢复执行？ 的本地化字符串。
         /// </summary>
-        internal static string Agent_CheckpointPrompt {
+        public static string Agent_CheckpointPrompt {
             get {
                 return ResourceManager.GetString("Agent_CheckpointPrompt", resourceCulture);
             }
@@ -139,7 +139,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 ♻️ 检测到断点，正在恢复上次的任务... 的本地化字符串。
         /// </summary>
-        internal static string Agent_CheckpointResumeLog {
+        public static string Agent_CheckpointResumeLog {
             get {
                 return ResourceManager.GetString("Agent_CheckpointResumeLog", resourceCulture);
             }
@@ -148,7 +148,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 恢复断点 的本地化字符串。
         /// </summary>
-        internal static string Agent_CheckpointTitle {
+        public static string Agent_CheckpointTitle {
             get {
                 return ResourceManager.GetString("Agent_CheckpointTitle", resourceCulture);
             }
@@ -157,7 +157,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 Agent 执行完成，检测到 {0} 处文档变更。 的本地化字符串。
         /// </summary>
-        internal static string Agent_DiffPrompt {
+        public static string Agent_DiffPrompt {
             get {
                 return ResourceManager.GetString("Agent_DiffPrompt", resourceCulture);
             }
@@ -166,7 +166,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 文档更改审查 的本地化字符串。
         /// </summary>
-        internal static string Agent_DiffTitle {
+        public static string Agent_DiffTitle {
             get {
                 return ResourceManager.GetString("Agent_DiffTitle", resourceCulture);
             }
@@ -175,7 +175,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 当前文档：{0}（共 {1} 段） 的本地化字符串。
         /// </summary>
-        internal static string Agent_DocInfo {
+        public static string Agent_DocInfo {
             get {
                 return ResourceManager.GetString("Agent_DocInfo", resourceCulture);
             }
@@ -184,7 +184,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 ❌ 执行出错：{0} 的本地化字符串。
         /// </summary>
-        internal static string Agent_Error {
+        public static string Agent_Error {
             get {
                 return ResourceManager.GetString("Agent_Error", resourceCulture);
             }
@@ -193,7 +193,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 已粘贴图片 {0}×{1} 的本地化字符串。
         /// </summary>
-        internal static string Agent_ImageInfo {
+        public static string Agent_ImageInfo {
             get {
                 return ResourceManager.GetString("Agent_ImageInfo", resourceCulture);
             }
@@ -202,7 +202,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 ⏹️ 已中断当前任务，开始新任务… 的本地化字符串。
         /// </summary>
-        internal static string Agent_Interrupted {
+        public static string Agent_Interrupted {
             get {
                 return ResourceManager.GetString("Agent_Interrupted", resourceCulture);
             }
@@ -211,7 +211,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 第 {0} 轮 的本地化字符串。
         /// </summary>
-        internal static string Agent_Iteration {
+        public static string Agent_Iteration {
             get {
                 return ResourceManager.GetString("Agent_Iteration", resourceCulture);
             }
@@ -220,7 +220,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 开始执行任务 的本地化字符串。
         /// </summary>
-        internal static string Agent_LogStarting {
+        public static string Agent_LogStarting {
             get {
                 return ResourceManager.GetString("Agent_LogStarting", resourceCulture);
             }
@@ -229,7 +229,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 已达到最大迭代轮数，任务停止。 的本地化字符串。
         /// </summary>
-        internal static string Agent_MaxIterReached {
+        public static string Agent_MaxIterReached {
             get {
                 return ResourceManager.GetString("Agent_MaxIterReached", resourceCulture);
             }
@@ -238,7 +238,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 未打开任何文档 的本地化字符串。
         /// </summary>
-        internal static string Agent_NoDoc {
+        public static string Agent_NoDoc {
             get {
                 return ResourceManager.GetString("Agent_NoDoc", resourceCulture);
             }
@@ -247,7 +247,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 Agent 任务已取消 的本地化字符串。
         /// </summary>
-        internal static string Agent_NotifCancelled {
+        public static string Agent_NotifCancelled {
             get {
                 return ResourceManager.GetString("Agent_NotifCancelled", resourceCulture);
             }
@@ -256,7 +256,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 Agent 任务完成 的本地化字符串。
         /// </summary>
-        internal static string Agent_NotifDone {
+        public static string Agent_NotifDone {
             get {
                 return ResourceManager.GetString("Agent_NotifDone", resourceCulture);
             }
@@ -265,7 +265,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 Agent 开始执行 的本地化字符串。
         /// </summary>
-        internal static string Agent_NotifStart {
+        public static string Agent_NotifStart {
             get {
                 return ResourceManager.GetString("Agent_NotifStart", resourceCulture);
             }
@@ -274,7 +274,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 {0} 的本地化字符串。
         /// </summary>
-        internal static string Agent_PlanPrompt {
+        public static string Agent_PlanPrompt {
             get {
                 return ResourceManager.GetString("Agent_PlanPrompt", resourceCulture);
             }
@@ -283,7 +283,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 执行计划确认 的本地化字符串。
         /// </summary>
-        internal static string Agent_PlanTitle {
+        public static string Agent_PlanTitle {
             get {
                 return ResourceManager.GetString("Agent_PlanTitle", resourceCulture);
             }
@@ -292,7 +292,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 统一全文格式：标题使用对应的标题样式，正文使用正文样式。 的本地化字符串。
         /// </summary>
-        internal static string Agent_PresetFormatText {
+        public static string Agent_PresetFormatText {
             get {
                 return ResourceManager.GetString("Agent_PresetFormatText", resourceCulture);
             }
@@ -301,7 +301,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 润色全文：修正错别字和病句，使表达更通顺，不改变原意。 的本地化字符串。
         /// </summary>
-        internal static string Agent_PresetPolishText {
+        public static string Agent_PresetPolishText {
             get {
                 return ResourceManager.GetString("Agent_PresetPolishText", resourceCulture);
             }
@@ -310,7 +310,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 审查全文，找出风险和问题，并在相应位置添加批注。 的本地化字符串。
         /// </summary>
-        internal static string Agent_PresetReviewText {
+        public static string Agent_PresetReviewText {
             get {
                 return ResourceManager.GetString("Agent_PresetReviewText", resourceCulture);
             }
@@ -319,7 +319,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 根据文档上下文续写内容，并插入到文档末尾。 的本地化字符串。
         /// </summary>
-        internal static string Agent_PresetWriteText {
+        public static string Agent_PresetWriteText {
             get {
                 return ResourceManager.GetString("Agent_PresetWriteText", resourceCulture);
             }
@@ -328,7 +328,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 结果： 的本地化字符串。
         /// </summary>
-        internal static string Agent_ResultPrefix {
+        public static string Agent_ResultPrefix {
             get {
                 return ResourceManager.GetString("Agent_ResultPrefix", resourceCulture);
             }
@@ -337,7 +337,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 执行中… 的本地化字符串。
         /// </summary>
-        internal static string Agent_StatusActing {
+        public static string Agent_StatusActing {
             get {
                 return ResourceManager.GetString("Agent_StatusActing", resourceCulture);
             }
@@ -346,7 +346,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 任务完成 的本地化字符串。
         /// </summary>
-        internal static string Agent_StatusDone {
+        public static string Agent_StatusDone {
             get {
                 return ResourceManager.GetString("Agent_StatusDone", resourceCulture);
             }
@@ -355,7 +355,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 观察结果… 的本地化字符串。
         /// </summary>
-        internal static string Agent_StatusObserving {
+        public static string Agent_StatusObserving {
             get {
                 return ResourceManager.GetString("Agent_StatusObserving", resourceCulture);
             }
@@ -364,7 +364,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 第 {0}{1} 轮 的本地化字符串。
         /// </summary>
-        internal static string Agent_StatusRound {
+        public static string Agent_StatusRound {
             get {
                 return ResourceManager.GetString("Agent_StatusRound", resourceCulture);
             }
@@ -373,7 +373,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 正在启动 Agent… 的本地化字符串。
         /// </summary>
-        internal static string Agent_StatusStarting {
+        public static string Agent_StatusStarting {
             get {
                 return ResourceManager.GetString("Agent_StatusStarting", resourceCulture);
             }
@@ -382,7 +382,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 思考中… 的本地化字符串。
         /// </summary>
-        internal static string Agent_StatusThinking {
+        public static string Agent_StatusThinking {
             get {
                 return ResourceManager.GetString("Agent_StatusThinking", resourceCulture);
             }
@@ -391,7 +391,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 等待您的回答… 的本地化字符串。
         /// </summary>
-        internal static string Agent_StatusWaiting {
+        public static string Agent_StatusWaiting {
             get {
                 return ResourceManager.GetString("Agent_StatusWaiting", resourceCulture);
             }
@@ -400,7 +400,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 正在停止… 的本地化字符串。
         /// </summary>
-        internal static string Agent_Stopping {
+        public static string Agent_Stopping {
             get {
                 return ResourceManager.GetString("Agent_Stopping", resourceCulture);
             }
@@ -409,7 +409,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 🤖 AI 提问：{0} 的本地化字符串。
         /// </summary>
-        internal static string Agent_WindowAsk {
+        public static string Agent_WindowAsk {
             get {
                 return ResourceManager.GetString("Agent_WindowAsk", resourceCulture);
             }
@@ -418,7 +418,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 已取消 的本地化字符串。
         /// </summary>
-        internal static string Agent_WindowCancelled {
+        public static string Agent_WindowCancelled {
             get {
                 return ResourceManager.GetString("Agent_WindowCancelled", resourceCulture);
             }
@@ -427,7 +427,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 错误：{0} 的本地化字符串。
         /// </summary>
-        internal static string Agent_WindowError {
+        public static string Agent_WindowError {
             get {
                 return ResourceManager.GetString("Agent_WindowError", resourceCulture);
             }
@@ -436,7 +436,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 回复 的本地化字符串。
         /// </summary>
-        internal static string Agent_WindowRespond {
+        public static string Agent_WindowRespond {
             get {
                 return ResourceManager.GetString("Agent_WindowRespond", resourceCulture);
             }
@@ -445,7 +445,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 开始 的本地化字符串。
         /// </summary>
-        internal static string Agent_WindowStart {
+        public static string Agent_WindowStart {
             get {
                 return ResourceManager.GetString("Agent_WindowStart", resourceCulture);
             }
@@ -454,7 +454,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 开始 的本地化字符串。
         /// </summary>
-        internal static string Common_Begin {
+        public static string Common_Begin {
             get {
                 return ResourceManager.GetString("Common_Begin", resourceCulture);
             }
@@ -463,7 +463,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 生成中… 的本地化字符串。
         /// </summary>
-        internal static string Common_Creating {
+        public static string Common_Creating {
             get {
                 return ResourceManager.GetString("Common_Creating", resourceCulture);
             }
@@ -472,7 +472,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 错误：AI 没有返回结果，请检查设置。 的本地化字符串。
         /// </summary>
-        internal static string Error_NoAIResponse {
+        public static string Error_NoAIResponse {
             get {
                 return ResourceManager.GetString("Error_NoAIResponse", resourceCulture);
             }
@@ -481,7 +481,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 {0}写入错误：{1} 的本地化字符串。
         /// </summary>
-        internal static string _0写入错误1 {
+        public static string _0写入错误1 {
             get {
                 return ResourceManager.GetString("_0写入错误1", resourceCulture);
             }
@@ -490,7 +490,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 {0}重置错误：{1} 的本地化字符串。
         /// </summary>
-        internal static string _0重置错误1 {
+        public static string _0重置错误1 {
             get {
                 return ResourceManager.GetString("_0重置错误1", resourceCulture);
             }
@@ -499,7 +499,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 1. 表格必须是JSON格式，不要包含任何其他文字 的本地化字符串。
         /// </summary>
-        internal static string _1表格必须是JSON格式不要包含任何其他文字 {
+        public static string _1表格必须是JSON格式不要包含任何其他文字 {
             get {
                 return ResourceManager.GetString("_1表格必须是JSON格式不要包含任何其他文字", resourceCulture);
             }
@@ -508,7 +508,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 2. JSON必须包含两个主要字段：headers（列名数组）和rows（数据行数组） 的本地化字符串。
         /// </summary>
-        internal static string _2JSON必须包含两个主要字段Headers列名数组和Rows数据行数组 {
+        public static string _2JSON必须包含两个主要字段Headers列名数组和Rows数据行数组 {
             get {
                 return ResourceManager.GetString("_2JSON必须包含两个主要字段Headers列名数组和Rows数据行数组", resourceCulture);
             }
@@ -517,7 +517,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 3. 如果有特定列，必须严格按照指定的列名 的本地化字符串。
         /// </summary>
-        internal static string _3如果有特定列必须严格按照指定的列名 {
+        public static string _3如果有特定列必须严格按照指定的列名 {
             get {
                 return ResourceManager.GetString("_3如果有特定列必须严格按照指定的列名", resourceCulture);
             }
@@ -526,7 +526,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 4. 提取的数据必须准确、完整 的本地化字符串。
         /// </summary>
-        internal static string _4提取的数据必须准确完整 {
+        public static string _4提取的数据必须准确完整 {
             get {
                 return ResourceManager.GetString("_4提取的数据必须准确完整", resourceCulture);
             }
@@ -535,7 +535,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 5. 缺失的数据用N/A表示 的本地化字符串。
         /// </summary>
-        internal static string _5缺失的数据用NA表示 {
+        public static string _5缺失的数据用NA表示 {
             get {
                 return ResourceManager.GetString("_5缺失的数据用NA表示", resourceCulture);
             }
@@ -544,7 +544,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 下载完成 的本地化字符串。
         /// </summary>
-        internal static string 下载完成 {
+        public static string 下载完成 {
             get {
                 return ResourceManager.GetString("下载完成", resourceCulture);
             }
@@ -553,7 +553,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 下载成功 的本地化字符串。
         /// </summary>
-        internal static string 下载成功 {
+        public static string 下载成功 {
             get {
                 return ResourceManager.GetString("下载成功", resourceCulture);
             }
@@ -562,7 +562,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 下载错误 的本地化字符串。
         /// </summary>
-        internal static string 下载错误 {
+        public static string 下载错误 {
             get {
                 return ResourceManager.GetString("下载错误", resourceCulture);
             }
@@ -571,7 +571,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 你是一名全栈专家，擅长为用户生成所需的HTML5应用。你生成的应用应该有专业的HTML5、CSS和JavaScript。你需要全部输出成完整的HTML，不要把CSS和JS分开文件输出，页面应该是自适应的。你输出的应该以Html代码为格式，除了注释外不要生成任何说明文字。以下为用户需求： 的本地化字符串。
         /// </summary>
-        internal static string 你是一名全栈专家擅长为用户生成所需的HTML5应用你生成的应用应该有专业的HTML5CSS和JavaScript你需要全部输出成完整的HTML不要把CSS和JS分开文件输出页面应该是自适应的你输出的应该以Html代码为格式除了注释外不要生成任何说明文字以下为用户需求 {
+        public static string 你是一名全栈专家擅长为用户生成所需的HTML5应用你生成的应用应该有专业的HTML5CSS和JavaScript你需要全部输出成完整的HTML不要把CSS和JS分开文件输出页面应该是自适应的你输出的应该以Html代码为格式除了注释外不要生成任何说明文字以下为用户需求 {
             get {
                 return ResourceManager.GetString("你是一名全栈专家擅长为用户生成所需的HTML5应用你生成的应用应该有专业的HTML5CSS和JavaScript你需要全部输出成完整的HTML不要把CSS和JS分开文件输出页面应该是自适应的你输出的应该以Html代码为格式除了注释外不要生成任何说明文字以下为用户需求", resourceCulture);
             }
@@ -580,7 +580,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 保存HTML文件失败： 的本地化字符串。
         /// </summary>
-        internal static string 保存HTML文件失败 {
+        public static string 保存HTML文件失败 {
             get {
                 return ResourceManager.GetString("保存HTML文件失败", resourceCulture);
             }
@@ -589,7 +589,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 保存成功 的本地化字符串。
         /// </summary>
-        internal static string 保存成功 {
+        public static string 保存成功 {
             get {
                 return ResourceManager.GetString("保存成功", resourceCulture);
             }
@@ -598,7 +598,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 保存文件失败： 的本地化字符串。
         /// </summary>
-        internal static string 保存文件失败 {
+        public static string 保存文件失败 {
             get {
                 return ResourceManager.GetString("保存文件失败", resourceCulture);
             }
@@ -607,7 +607,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 保存模型信息时出错： 的本地化字符串。
         /// </summary>
-        internal static string 保存模型信息时出错 {
+        public static string 保存模型信息时出错 {
             get {
                 return ResourceManager.GetString("保存模型信息时出错", resourceCulture);
             }
@@ -616,7 +616,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 分析中… 的本地化字符串。
         /// </summary>
-        internal static string 分析中 {
+        public static string 分析中 {
             get {
                 return ResourceManager.GetString("分析中", resourceCulture);
             }
@@ -625,7 +625,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 创建ChatGPT模型文件错误： 的本地化字符串。
         /// </summary>
-        internal static string 创建ChatGPT模型文件错误 {
+        public static string 创建ChatGPT模型文件错误 {
             get {
                 return ResourceManager.GetString("创建ChatGPT模型文件错误", resourceCulture);
             }
@@ -634,7 +634,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 删除文件失败： 的本地化字符串。
         /// </summary>
-        internal static string 删除文件失败 {
+        public static string 删除文件失败 {
             get {
                 return ResourceManager.GetString("删除文件失败", resourceCulture);
             }
@@ -643,7 +643,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 删除时遇到错误 的本地化字符串。
         /// </summary>
-        internal static string 删除时遇到错误 {
+        public static string 删除时遇到错误 {
             get {
                 return ResourceManager.GetString("删除时遇到错误", resourceCulture);
             }
@@ -652,7 +652,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 加载ChatGPT模型时出错 的本地化字符串。
         /// </summary>
-        internal static string 加载ChatGPT模型时出错 {
+        public static string 加载ChatGPT模型时出错 {
             get {
                 return ResourceManager.GetString("加载ChatGPT模型时出错", resourceCulture);
             }
@@ -661,7 +661,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 发送提示词失败： 的本地化字符串。
         /// </summary>
-        internal static string 发送提示词失败 {
+        public static string 发送提示词失败 {
             get {
                 return ResourceManager.GetString("发送提示词失败", resourceCulture);
             }
@@ -670,7 +670,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 失败 的本地化字符串。
         /// </summary>
-        internal static string 失败 {
+        public static string 失败 {
             get {
                 return ResourceManager.GetString("失败", resourceCulture);
             }
@@ -679,7 +679,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 已为{0}的值修改成{1} 的本地化字符串。
         /// </summary>
-        internal static string 已为0的值修改成1 {
+        public static string 已为0的值修改成1 {
             get {
                 return ResourceManager.GetString("已为0的值修改成1", resourceCulture);
             }
@@ -688,7 +688,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 已存在，是否覆盖保存？ 的本地化字符串。
         /// </summary>
-        internal static string 已存在是否覆盖保存 {
+        public static string 已存在是否覆盖保存 {
             get {
                 return ResourceManager.GetString("已存在是否覆盖保存", resourceCulture);
             }
@@ -697,7 +697,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 已恢复{0}的默认值 的本地化字符串。
         /// </summary>
-        internal static string 已恢复0的默认值 {
+        public static string 已恢复0的默认值 {
             get {
                 return ResourceManager.GetString("已恢复0的默认值", resourceCulture);
             }
@@ -706,7 +706,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 已恢复默认路径，请重启Ollama 的本地化字符串。
         /// </summary>
-        internal static string 已恢复默认路径请重启Ollama {
+        public static string 已恢复默认路径请重启Ollama {
             get {
                 return ResourceManager.GetString("已恢复默认路径请重启Ollama", resourceCulture);
             }
@@ -715,7 +715,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 当前模型： 的本地化字符串。
         /// </summary>
-        internal static string 当前模型 {
+        public static string 当前模型 {
             get {
                 return ResourceManager.GetString("当前模型", resourceCulture);
             }
@@ -724,7 +724,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 当前模型：全局模式 的本地化字符串。
         /// </summary>
-        internal static string 当前模型全局模式 {
+        public static string 当前模型全局模式 {
             get {
                 return ResourceManager.GetString("当前模型全局模式", resourceCulture);
             }
@@ -733,7 +733,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 必须包含以下列： 的本地化字符串。
         /// </summary>
-        internal static string 必须包含以下列 {
+        public static string 必须包含以下列 {
             get {
                 return ResourceManager.GetString("必须包含以下列", resourceCulture);
             }
@@ -742,7 +742,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 恢复成功，需要移动原有模型文件吗？ 的本地化字符串。
         /// </summary>
-        internal static string 恢复成功需要移动原有模型文件吗 {
+        public static string 恢复成功需要移动原有模型文件吗 {
             get {
                 return ResourceManager.GetString("恢复成功需要移动原有模型文件吗", resourceCulture);
             }
@@ -751,7 +751,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 恢复遇到错误： 的本地化字符串。
         /// </summary>
-        internal static string 恢复遇到错误 {
+        public static string 恢复遇到错误 {
             get {
                 return ResourceManager.GetString("恢复遇到错误", resourceCulture);
             }
@@ -760,7 +760,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 成功 的本地化字符串。
         /// </summary>
-        internal static string 成功 {
+        public static string 成功 {
             get {
                 return ResourceManager.GetString("成功", resourceCulture);
             }
@@ -769,7 +769,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 打开设置文件目录时出错 的本地化字符串。
         /// </summary>
-        internal static string 打开设置文件目录时出错 {
+        public static string 打开设置文件目录时出错 {
             get {
                 return ResourceManager.GetString("打开设置文件目录时出错", resourceCulture);
             }
@@ -778,7 +778,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 提示 的本地化字符串。
         /// </summary>
-        internal static string 提示 {
+        public static string 提示 {
             get {
                 return ResourceManager.GetString("提示", resourceCulture);
             }
@@ -787,7 +787,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 插入成功 的本地化字符串。
         /// </summary>
-        internal static string 插入成功 {
+        public static string 插入成功 {
             get {
                 return ResourceManager.GetString("插入成功", resourceCulture);
             }
@@ -796,7 +796,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 插入表格失败 的本地化字符串。
         /// </summary>
-        internal static string 插入表格失败 {
+        public static string 插入表格失败 {
             get {
                 return ResourceManager.GetString("插入表格失败", resourceCulture);
             }
@@ -805,7 +805,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 数据格式要求： 的本地化字符串。
         /// </summary>
-        internal static string 数据格式要求 {
+        public static string 数据格式要求 {
             get {
                 return ResourceManager.GetString("数据格式要求", resourceCulture);
             }
@@ -814,7 +814,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 文件删除成功 的本地化字符串。
         /// </summary>
-        internal static string 文件删除成功 {
+        public static string 文件删除成功 {
             get {
                 return ResourceManager.GetString("文件删除成功", resourceCulture);
             }
@@ -823,7 +823,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 文件和文件夹已成功移动 的本地化字符串。
         /// </summary>
-        internal static string 文件和文件夹已成功移动 {
+        public static string 文件和文件夹已成功移动 {
             get {
                 return ResourceManager.GetString("文件和文件夹已成功移动", resourceCulture);
             }
@@ -832,7 +832,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 新增模型错误： 的本地化字符串。
         /// </summary>
-        internal static string 新增模型错误 {
+        public static string 新增模型错误 {
             get {
                 return ResourceManager.GetString("新增模型错误", resourceCulture);
             }
@@ -841,7 +841,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 无法从响应中提取模型信息 的本地化字符串。
         /// </summary>
-        internal static string 无法从响应中提取模型信息 {
+        public static string 无法从响应中提取模型信息 {
             get {
                 return ResourceManager.GetString("无法从响应中提取模型信息", resourceCulture);
             }
@@ -850,7 +850,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 未找到匹配的模型信息 的本地化字符串。
         /// </summary>
-        internal static string 未找到匹配的模型信息 {
+        public static string 未找到匹配的模型信息 {
             get {
                 return ResourceManager.GetString("未找到匹配的模型信息", resourceCulture);
             }
@@ -859,7 +859,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 未找到活动的Word文档 的本地化字符串。
         /// </summary>
-        internal static string 未找到活动的Word文档 {
+        public static string 未找到活动的Word文档 {
             get {
                 return ResourceManager.GetString("未找到活动的Word文档", resourceCulture);
             }
@@ -868,7 +868,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 未能返回结果，请检查 的本地化字符串。
         /// </summary>
-        internal static string 未能返回结果请检查 {
+        public static string 未能返回结果请检查 {
             get {
                 return ResourceManager.GetString("未能返回结果请检查", resourceCulture);
             }
@@ -877,7 +877,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 查询模型列表错误： 的本地化字符串。
         /// </summary>
-        internal static string 查询模型列表错误 {
+        public static string 查询模型列表错误 {
             get {
                 return ResourceManager.GetString("查询模型列表错误", resourceCulture);
             }
@@ -886,7 +886,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 查询模型错误： 的本地化字符串。
         /// </summary>
-        internal static string 查询模型错误 {
+        public static string 查询模型错误 {
             get {
                 return ResourceManager.GetString("查询模型错误", resourceCulture);
             }
@@ -895,7 +895,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 模型删除失败 的本地化字符串。
         /// </summary>
-        internal static string 模型删除失败 {
+        public static string 模型删除失败 {
             get {
                 return ResourceManager.GetString("模型删除失败", resourceCulture);
             }
@@ -904,7 +904,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 模型已删除 的本地化字符串。
         /// </summary>
-        internal static string 模型已删除 {
+        public static string 模型已删除 {
             get {
                 return ResourceManager.GetString("模型已删除", resourceCulture);
             }
@@ -913,7 +913,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 模型成功删除 的本地化字符串。
         /// </summary>
-        internal static string 模型成功删除 {
+        public static string 模型成功删除 {
             get {
                 return ResourceManager.GetString("模型成功删除", resourceCulture);
             }
@@ -922,7 +922,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 模板已保存 的本地化字符串。
         /// </summary>
-        internal static string 模板已保存 {
+        public static string 模板已保存 {
             get {
                 return ResourceManager.GetString("模板已保存", resourceCulture);
             }
@@ -931,7 +931,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 没有可运行的HTML内容 的本地化字符串。
         /// </summary>
-        internal static string 没有可运行的HTML内容 {
+        public static string 没有可运行的HTML内容 {
             get {
                 return ResourceManager.GetString("没有可运行的HTML内容", resourceCulture);
             }
@@ -940,7 +940,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 源目录不存在或无法找到： 的本地化字符串。
         /// </summary>
-        internal static string 源目录不存在或无法找到 {
+        public static string 源目录不存在或无法找到 {
             get {
                 return ResourceManager.GetString("源目录不存在或无法找到", resourceCulture);
             }
@@ -949,7 +949,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 状态： 的本地化字符串。
         /// </summary>
-        internal static string 状态 {
+        public static string 状态 {
             get {
                 return ResourceManager.GetString("状态", resourceCulture);
             }
@@ -958,7 +958,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 生成中，请耐心等待… 的本地化字符串。
         /// </summary>
-        internal static string 生成中请耐心等待 {
+        public static string 生成中请耐心等待 {
             get {
                 return ResourceManager.GetString("生成中请耐心等待", resourceCulture);
             }
@@ -967,7 +967,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 生成表格失败 的本地化字符串。
         /// </summary>
-        internal static string 生成表格失败 {
+        public static string 生成表格失败 {
             get {
                 return ResourceManager.GetString("生成表格失败", resourceCulture);
             }
@@ -976,7 +976,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 确定 的本地化字符串。
         /// </summary>
-        internal static string 确定 {
+        public static string 确定 {
             get {
                 return ResourceManager.GetString("确定", resourceCulture);
             }
@@ -985,7 +985,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 确定删除： 的本地化字符串。
         /// </summary>
-        internal static string 确定删除 {
+        public static string 确定删除 {
             get {
                 return ResourceManager.GetString("确定删除", resourceCulture);
             }
@@ -994,7 +994,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 确定要删除模型 的本地化字符串。
         /// </summary>
-        internal static string 确定要删除模型 {
+        public static string 确定要删除模型 {
             get {
                 return ResourceManager.GetString("确定要删除模型", resourceCulture);
             }
@@ -1003,7 +1003,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 确定要删除这个模板吗？ 的本地化字符串。
         /// </summary>
-        internal static string 确定要删除这个模板吗 {
+        public static string 确定要删除这个模板吗 {
             get {
                 return ResourceManager.GetString("确定要删除这个模板吗", resourceCulture);
             }
@@ -1012,7 +1012,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 确认删除 的本地化字符串。
         /// </summary>
-        internal static string 确认删除 {
+        public static string 确认删除 {
             get {
                 return ResourceManager.GetString("确认删除", resourceCulture);
             }
@@ -1021,7 +1021,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 确认覆盖 的本地化字符串。
         /// </summary>
-        internal static string 确认覆盖 {
+        public static string 确认覆盖 {
             get {
                 return ResourceManager.GetString("确认覆盖", resourceCulture);
             }
@@ -1030,7 +1030,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 移动文件和文件夹时出错 的本地化字符串。
         /// </summary>
-        internal static string 移动文件和文件夹时出错 {
+        public static string 移动文件和文件夹时出错 {
             get {
                 return ResourceManager.GetString("移动文件和文件夹时出错", resourceCulture);
             }
@@ -1039,7 +1039,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 移动模型文件 的本地化字符串。
         /// </summary>
-        internal static string 移动模型文件 {
+        public static string 移动模型文件 {
             get {
                 return ResourceManager.GetString("移动模型文件", resourceCulture);
             }
@@ -1048,7 +1048,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 表格已成功插入到Word文档中 的本地化字符串。
         /// </summary>
-        internal static string 表格已成功插入到Word文档中 {
+        public static string 表格已成功插入到Word文档中 {
             get {
                 return ResourceManager.GetString("表格已成功插入到Word文档中", resourceCulture);
             }
@@ -1057,7 +1057,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 要删除 的本地化字符串。
         /// </summary>
-        internal static string 要删除 {
+        public static string 要删除 {
             get {
                 return ResourceManager.GetString("要删除", resourceCulture);
             }
@@ -1066,7 +1066,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 要求： 的本地化字符串。
         /// </summary>
-        internal static string 要求 {
+        public static string 要求 {
             get {
                 return ResourceManager.GetString("要求", resourceCulture);
             }
@@ -1075,7 +1075,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 设置成功，请重启Ollama 的本地化字符串。
         /// </summary>
-        internal static string 设置成功请重启Ollama {
+        public static string 设置成功请重启Ollama {
             get {
                 return ResourceManager.GetString("设置成功请重启Ollama", resourceCulture);
             }
@@ -1084,7 +1084,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 设置成功，需要移动原有模型文件吗？ 的本地化字符串。
         /// </summary>
-        internal static string 设置成功需要移动原有模型文件吗 {
+        public static string 设置成功需要移动原有模型文件吗 {
             get {
                 return ResourceManager.GetString("设置成功需要移动原有模型文件吗", resourceCulture);
             }
@@ -1093,7 +1093,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 设置文件目录不存在，已为您创建 的本地化字符串。
         /// </summary>
-        internal static string 设置文件目录不存在已为您创建 {
+        public static string 设置文件目录不存在已为您创建 {
             get {
                 return ResourceManager.GetString("设置文件目录不存在已为您创建", resourceCulture);
             }
@@ -1102,7 +1102,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 设置遇到错误： 的本地化字符串。
         /// </summary>
-        internal static string 设置遇到错误 {
+        public static string 设置遇到错误 {
             get {
                 return ResourceManager.GetString("设置遇到错误", resourceCulture);
             }
@@ -1111,7 +1111,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请仔细分析以下文本，并将其转换为结构化的表格数据，请以JSON输出结果。 的本地化字符串。
         /// </summary>
-        internal static string 请仔细分析以下文本并将其转换为结构化的表格数据请以JSON输出结果 {
+        public static string 请仔细分析以下文本并将其转换为结构化的表格数据请以JSON输出结果 {
             get {
                 return ResourceManager.GetString("请仔细分析以下文本并将其转换为结构化的表格数据请以JSON输出结果", resourceCulture);
             }
@@ -1120,7 +1120,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请先填写完当前行，再添加新行 的本地化字符串。
         /// </summary>
-        internal static string 请先填写完当前行再添加新行 {
+        public static string 请先填写完当前行再添加新行 {
             get {
                 return ResourceManager.GetString("请先填写完当前行再添加新行", resourceCulture);
             }
@@ -1129,7 +1129,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请先填写模型名字 的本地化字符串。
         /// </summary>
-        internal static string 请先填写模型名字 {
+        public static string 请先填写模型名字 {
             get {
                 return ResourceManager.GetString("请先填写模型名字", resourceCulture);
             }
@@ -1138,7 +1138,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请先选择一个模型 的本地化字符串。
         /// </summary>
-        internal static string 请先选择一个模型 {
+        public static string 请先选择一个模型 {
             get {
                 return ResourceManager.GetString("请先选择一个模型", resourceCulture);
             }
@@ -1147,7 +1147,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请先选择图片 的本地化字符串。
         /// </summary>
-        internal static string 请先选择图片 {
+        public static string 请先选择图片 {
             get {
                 return ResourceManager.GetString("请先选择图片", resourceCulture);
             }
@@ -1156,7 +1156,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请先选择要删除的模型 的本地化字符串。
         /// </summary>
-        internal static string 请先选择要删除的模型 {
+        public static string 请先选择要删除的模型 {
             get {
                 return ResourceManager.GetString("请先选择要删除的模型", resourceCulture);
             }
@@ -1165,7 +1165,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请填入有效的文件名 的本地化字符串。
         /// </summary>
-        internal static string 请填入有效的文件名 {
+        public static string 请填入有效的文件名 {
             get {
                 return ResourceManager.GetString("请填入有效的文件名", resourceCulture);
             }
@@ -1174,7 +1174,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请确认已经输入文本以及已选择翻译语言 的本地化字符串。
         /// </summary>
-        internal static string 请确认已经输入文本以及已选择翻译语言 {
+        public static string 请确认已经输入文本以及已选择翻译语言 {
             get {
                 return ResourceManager.GetString("请确认已经输入文本以及已选择翻译语言", resourceCulture);
             }
@@ -1183,7 +1183,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请输入提示词 的本地化字符串。
         /// </summary>
-        internal static string 请输入提示词 {
+        public static string 请输入提示词 {
             get {
                 return ResourceManager.GetString("请输入提示词", resourceCulture);
             }
@@ -1192,7 +1192,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请输入需要转换的文本 的本地化字符串。
         /// </summary>
-        internal static string 请输入需要转换的文本 {
+        public static string 请输入需要转换的文本 {
             get {
                 return ResourceManager.GetString("请输入需要转换的文本", resourceCulture);
             }
@@ -1201,7 +1201,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请选择有效的文本进行批注 的本地化字符串。
         /// </summary>
-        internal static string 请选择有效的文本进行批注 {
+        public static string 请选择有效的文本进行批注 {
             get {
                 return ResourceManager.GetString("请选择有效的文本进行批注", resourceCulture);
             }
@@ -1210,7 +1210,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请选择要保存的文件 的本地化字符串。
         /// </summary>
-        internal static string 请选择要保存的文件 {
+        public static string 请选择要保存的文件 {
             get {
                 return ResourceManager.GetString("请选择要保存的文件", resourceCulture);
             }
@@ -1219,7 +1219,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 请选择要删除的文件 的本地化字符串。
         /// </summary>
-        internal static string 请选择要删除的文件 {
+        public static string 请选择要删除的文件 {
             get {
                 return ResourceManager.GetString("请选择要删除的文件", resourceCulture);
             }
@@ -1228,7 +1228,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 读取ChatGPT列表错误： 的本地化字符串。
         /// </summary>
-        internal static string 读取ChatGPT列表错误 {
+        public static string 读取ChatGPT列表错误 {
             get {
                 return ResourceManager.GetString("读取ChatGPT列表错误", resourceCulture);
             }
@@ -1237,7 +1237,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 读取HTML文件失败： 的本地化字符串。
         /// </summary>
-        internal static string 读取HTML文件失败 {
+        public static string 读取HTML文件失败 {
             get {
                 return ResourceManager.GetString("读取HTML文件失败", resourceCulture);
             }
@@ -1246,7 +1246,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 读取Ollama环境变量错误： 的本地化字符串。
         /// </summary>
-        internal static string 读取Ollama环境变量错误 {
+        public static string 读取Ollama环境变量错误 {
             get {
                 return ResourceManager.GetString("读取Ollama环境变量错误", resourceCulture);
             }
@@ -1255,7 +1255,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 路径为默认状态，无需恢复 的本地化字符串。
         /// </summary>
-        internal static string 路径为默认状态无需恢复 {
+        public static string 路径为默认状态无需恢复 {
             get {
                 return ResourceManager.GetString("路径为默认状态无需恢复", resourceCulture);
             }
@@ -1264,7 +1264,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 路径格式错误，请检查 的本地化字符串。
         /// </summary>
-        internal static string 路径格式错误请检查 {
+        public static string 路径格式错误请检查 {
             get {
                 return ResourceManager.GetString("路径格式错误请检查", resourceCulture);
             }
@@ -1273,7 +1273,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 运行HTML失败： 的本地化字符串。
         /// </summary>
-        internal static string 运行HTML失败 {
+        public static string 运行HTML失败 {
             get {
                 return ResourceManager.GetString("运行HTML失败", resourceCulture);
             }
@@ -1282,7 +1282,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 返回格式示例： 的本地化字符串。
         /// </summary>
-        internal static string 返回格式示例 {
+        public static string 返回格式示例 {
             get {
                 return ResourceManager.GetString("返回格式示例", resourceCulture);
             }
@@ -1291,7 +1291,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 遇到错误： 的本地化字符串。
         /// </summary>
-        internal static string 遇到错误 {
+        public static string 遇到错误 {
             get {
                 return ResourceManager.GetString("遇到错误", resourceCulture);
             }
@@ -1300,7 +1300,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 错误 的本地化字符串。
         /// </summary>
-        internal static string 错误 {
+        public static string 错误 {
             get {
                 return ResourceManager.GetString("错误", resourceCulture);
             }
@@ -1309,7 +1309,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 错误：AI没有返回结果，请检查 的本地化字符串。
         /// </summary>
-        internal static string 错误AI没有返回结果请检查 {
+        public static string 错误AI没有返回结果请检查 {
             get {
                 return ResourceManager.GetString("错误AI没有返回结果请检查", resourceCulture);
             }
@@ -1318,7 +1318,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 错误：请确认图片和提示词不为空 的本地化字符串。
         /// </summary>
-        internal static string 错误请确认图片和提示词不为空 {
+        public static string 错误请确认图片和提示词不为空 {
             get {
                 return ResourceManager.GetString("错误请确认图片和提示词不为空", resourceCulture);
             }
@@ -1327,7 +1327,7 @@ namespace WordOllama.Properties {
         /// <summary>
         ///   查找类似 需要分析的文本： 的本地化字符串。
         /// </summary>
-        internal static string 需要分析的文本 {
+        public static string 需要分析的文本 {
             get {
                 return ResourceManager.GetString("需要分析的文本", resourceCulture);
             }

@@ -201,6 +201,8 @@ namespace WordOllama.lib
                     // === PLAN-THEN-EXECUTE：先生成计划→暂停→用户确认→再执行 ===
                     // ============================================================
                     await RequestAndConfirmPlan(userRequirement);
+                    if (_currentPlan != null)
+                        _chatHistory.Add(new Dictionary<string, string> { { "role", "user" }, { "content", $"[系统] 用户已确认的执行计划：\n{_currentPlan}\n请按此计划执行。" } });
                 }
 
                 string finalMessage = null;
@@ -384,6 +386,9 @@ namespace WordOllama.lib
                     if (toolResult == null)
                     {
                         toolResult = ExecuteToolSafe(currentDecision.Action, currentDecision.Params);
+                        int maxResultSize = GetToolMaxResultSize(currentDecision.Action);
+                        if (toolResult.Length > maxResultSize)
+                            toolResult = toolResult.Substring(0, maxResultSize) + $"\n...[结果已截断，共 {toolResult.Length} 字符]";
                         bool isTechError = toolResult.StartsWith("[错误]") || toolResult.StartsWith("[执行异常]");
                         toolFailed = isTechError;
                     }
@@ -852,7 +857,7 @@ If the task is completed, set action to ""finish"" and done to true.";
                 return maxTok > 0 ? maxTok : 4096;
             }
             // DeepSeek / 其他云端模型，默认 256K
-            return 256000;
+            return WordOllama.Forms.SharedSettings.OnlineContextWindow;
         }
 
         /// <summary>
@@ -994,6 +999,7 @@ If the task is completed, set action to ""finish"" and done to true.";
         /// </summary>
         private async Task RequestAndConfirmPlan(string requirement)
         {
+            _currentPlan = null;
             // AI 先判断是否需要计划
             string planRequest = WordOllama.Forms.SharedSettings.LanguageMode == "English"
                 ? $"[System] Before executing the user's task, decide whether planning is needed.\n- If the request is **simple** (greeting, quick Q&A, trivial read, no multi-step editing needed), respond with only **[SIMPLE]** to skip planning.\n- If the request needs **multiple steps or document editing**, output a numbered execution plan prefixed with **[PLAN]**.\n\nThe user's requirement is: {requirement}"
