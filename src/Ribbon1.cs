@@ -42,12 +42,9 @@ namespace WordOllama
             ModelLabel.Label = _mainViewModel.CurrentModelLabel;
             foreach (var button in new[] { C1, C2, C3, C4 })
             {
-                // An unset label keeps the designer's placeholder, so the button stays visible.
+                // An unset or emptied label gives back the designer's placeholder, so the button stays visible.
                 string label = AppConfig.Instance.GetSetting(button.Name + "_label").ToString();
-                if (!string.IsNullOrEmpty(label))
-                {
-                    button.Label = label;
-                }
+                button.Label = string.IsNullOrEmpty(label) ? "一键" + button.Name.Substring(1) : label;
             }
         }
 

@@ -50,6 +50,8 @@ namespace WordOllama
 
         private void ThisAddIn_Shutdown(object sender, System.EventArgs e)
         {
+            // The tray icon would otherwise stay in the tray after Word closes.
+            Globals.Ribbons.Ribbon1.notifyIcon?.Dispose();
         }
 
         /// <summary>
@@ -116,6 +118,8 @@ namespace WordOllama
             if (_linter == null)
             {
                 _linter = new SilentLinter(Application, LinterModelCall, ((AgentTaskPane)_agentTaskPane.Control).Panel, () => SetAgentPaneVisible(true));
+                // Word opens its documents after Startup: the baseline is retaken for each document opened or activated.
+                Application.DocumentChange += _linter.CaptureSnapshot;
             }
             _linter.Start();
         }
@@ -225,6 +229,10 @@ namespace WordOllama
             string prompt = "你是一名资深律师。以下是一份文档修改前后的差异（[删除] 为原文档中被删去的段落，[新增] 为修改后文档中新增的段落）。" +
                 "请站在" + who + "的立场，逐条分析这些修改对" + who + "的影响与风险，并给出应对建议。\n\n" + differences.ToString().Replace('\r', '\n');
             string analysis = await GenerateModelSeletor(prompt);
+            if (analysis == null)
+            {
+                throw new InvalidOperationException("模型没有返回结果，请检查设置");
+            }
 
             progress?.Report("正在生成分析文档...");
             Word.Document output = Application.Documents.Add();
@@ -232,7 +240,7 @@ namespace WordOllama
                 "原文档：" + path1 + "\r" +
                 "修改后文档：" + path2 + "\r" +
                 "一、差异\r" + differences +
-                "二、分析\r" + (analysis ?? "").Replace("\r\n", "\r").Replace('\n', '\r');
+                "二、分析\r" + analysis.Replace("\r\n", "\r").Replace('\n', '\r');
             progress?.Report("对比分析完成");
             return output;
         }

@@ -83,6 +83,18 @@ namespace WordOllama.Tests
         }
 
         [Fact]
+        public void ChangeRibbonLabels_AnEmptiedLabelGivesBackThePlaceholder()
+        {
+            var ribbon = Globals.Ribbons.Ribbon1;
+            AppConfig.Instance.SetSetting("C1_label", "合同审查");
+            ribbon.ChangeRibbonLabels();
+            Assert.Equal("合同审查", ribbon.C1.Label);
+            AppConfig.Instance.SetSetting("C1_label", "");
+            ribbon.ChangeRibbonLabels();
+            Assert.Equal("一键1", ribbon.C1.Label);
+        }
+
+        [Fact]
         public void InsertTextBelowSelection_GoesAfterTheRangesLastParagraph()
         {
             var doc = TestEnv.NewDocument("一", "二");
@@ -133,6 +145,21 @@ namespace WordOllama.Tests
             Assert.Contains("站在甲方的立场", text);
             Assert.DoesNotContain("第一条", text);
             Assert.Equal(5, steps.Count);
+        }
+
+        [Fact]
+        public async Task CompareAndAnalyzeDifferences_WhenTheModelFails_ThrowsAndWritesNoDocument()
+        {
+            string before = Docx("before-fail.docx", "第一条 甲方付款");
+            string after = Docx("after-fail.docx", "第一条 乙方付款");
+            AppConfig.Instance.OllamaModel = "unknown-model";
+            int open = TestEnv.Word.Documents.Count;
+            var steps = new Steps();
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => TestEnv.AddIn.CompareAndAnalyzeDifferences(before, after, "甲方", steps));
+
+            Assert.Equal(open, TestEnv.Word.Documents.Count);
+            Assert.DoesNotContain("对比分析完成", steps);
         }
     }
 }

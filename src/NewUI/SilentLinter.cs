@@ -65,7 +65,7 @@ namespace WordOllama.NewUI
             try
             {
                 // With an empty snapshot FindChangedParagraphs reports nothing. The snapshot is
-                // otherwise retaken only after a review, so Start is where it gets filled.
+                // otherwise retaken after a review and when Word's active document changes.
                 CaptureSnapshot();
             }
             catch

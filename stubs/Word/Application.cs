@@ -8,6 +8,8 @@ using System.Xml.Linq;
 
 namespace Microsoft.Office.Interop.Word
 {
+    public delegate void ApplicationEvents4_DocumentChangeEventHandler();
+
     /// <summary>An in-memory Word: documents live only in this process.</summary>
     public class Application
     {
@@ -28,6 +30,11 @@ namespace Microsoft.Office.Interop.Word
         public Window ActiveWindow { get; } = new Window();
 
         public bool Visible { get; set; }
+
+        /// <summary>Raised when a document is created or opened and so becomes the active one.</summary>
+        public event ApplicationEvents4_DocumentChangeEventHandler DocumentChange;
+
+        internal void RaiseDocumentChange() => DocumentChange?.Invoke();
     }
 
     public class Documents
@@ -42,6 +49,13 @@ namespace Microsoft.Office.Interop.Word
 
         /// <summary>A new empty document (one empty paragraph) that becomes the active one.</summary>
         public Document Add()
+        {
+            var doc = Create();
+            _app.RaiseDocumentChange();
+            return doc;
+        }
+
+        private Document Create()
         {
             var doc = new Document(_app, "文档" + ++_made);
             _docs.Add(doc);
@@ -58,9 +72,10 @@ namespace Microsoft.Office.Interop.Word
             using (var s = zip.GetEntry("word/document.xml").Open())
                 xml = XDocument.Load(s);
             var paras = xml.Descendants(w + "p").Select(p => string.Concat(p.Descendants(w + "t").Select(t => t.Value)));
-            var doc = Add();
+            var doc = Create();
             doc.Name = Path.GetFileName(FileName);
             doc.Content.Text = string.Join("\r", paras);
+            _app.RaiseDocumentChange();
             return doc;
         }
 
