@@ -33,6 +33,7 @@ namespace WordOllama
             this.TranslatorButton = this.Factory.CreateRibbonButton();
             this.ChatButton = this.Factory.CreateRibbonButton();
             this.ModWrittingButton = this.Factory.CreateRibbonButton();
+            this.WritingButton = this.Factory.CreateRibbonButton();
             this.TextToTableButton = this.Factory.CreateRibbonButton();
             this.CreateHTMLButton = this.Factory.CreateRibbonButton();
             this.ChatWithIMGButton = this.Factory.CreateRibbonButton();
@@ -137,6 +138,7 @@ namespace WordOllama
             //
             this.groupTools.Items.Add(this.ChatButton);
             this.groupTools.Items.Add(this.ModWrittingButton);
+            this.groupTools.Items.Add(this.WritingButton);
             this.groupTools.Items.Add(this.TextToTableButton);
             this.groupTools.Items.Add(this.CreateHTMLButton);
             this.groupTools.Items.Add(this.ChatWithIMGButton);
@@ -157,6 +159,12 @@ namespace WordOllama
             this.ModWrittingButton.Label = "改写对比";
             this.ModWrittingButton.Name = "ModWrittingButton";
             this.ModWrittingButton.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.ModWrittingButton_Click);
+            //
+            // WritingButton
+            //
+            this.WritingButton.Label = "写作工具";
+            this.WritingButton.Name = "WritingButton";
+            this.WritingButton.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.WritingButton_Click);
             //
             // TextToTableButton
             //
@@ -268,6 +276,7 @@ namespace WordOllama
         internal Microsoft.Office.Tools.Ribbon.RibbonButton TranslatorButton;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton ChatButton;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton ModWrittingButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton WritingButton;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton TextToTableButton;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton CreateHTMLButton;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton ChatWithIMGButton;

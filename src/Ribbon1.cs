@@ -200,6 +200,11 @@ namespace WordOllama
             new ModWritting().Show();
         }
 
+        private void WritingButton_Click(object sender, RibbonControlEventArgs e)
+        {
+            new WritingWindow().Show();
+        }
+
         private void TextToTableButton_Click(object sender, RibbonControlEventArgs e)
         {
             new TextToTableWindow().Show();
