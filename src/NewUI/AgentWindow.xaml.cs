@@ -202,7 +202,7 @@ namespace WordOllama.NewUI
                 }
             }
 
-            if (!SharedSettings.SuppressAgentNotifications) Globals.Ribbons.Ribbon1.ShowNotification(WordOllama.Properties.Resources.Agent_NotifStart, 2000);
+            ShowAgentNotification(WordOllama.Properties.Resources.Agent_NotifStart, 2000);
 
 
             // Wire up events
@@ -251,7 +251,7 @@ namespace WordOllama.NewUI
                 Dispatcher.Invoke(() =>
                 {
                     txtFinalResult.Text = WordOllama.Properties.Resources.Agent_ResultPrefix + summary;
-                    if (!SharedSettings.SuppressAgentNotifications) Globals.Ribbons.Ribbon1.ShowNotification(WordOllama.Properties.Resources.Agent_NotifDone, 3000);
+                    ShowAgentNotification(WordOllama.Properties.Resources.Agent_NotifDone, 3000);
                     btnStart.Content = WordOllama.Properties.Resources.Agent_WindowStart;
 
                     // Ask user to review diff
@@ -297,7 +297,7 @@ namespace WordOllama.NewUI
             catch (OperationCanceledException)
             {
                 lblStatus.Text = WordOllama.Properties.Resources.Agent_WindowCancelled;
-                if (!SharedSettings.SuppressAgentNotifications) Globals.Ribbons.Ribbon1.ShowNotification(WordOllama.Properties.Resources.Agent_NotifCancelled, 2000);
+                ShowAgentNotification(WordOllama.Properties.Resources.Agent_NotifCancelled, 2000);
                 _isWaitingForResponse = false;
                 btnStart.Content = WordOllama.Properties.Resources.Agent_WindowStart;
                 // After cancellation the agent is handed a cancel reply, in case it is still
@@ -318,6 +318,12 @@ namespace WordOllama.NewUI
                 btnCancel.IsEnabled = false;
                 CancelAndDisposeCts();
             }
+        }
+
+        // "不显示 Agent 通知" in the settings turns off every notification of the agent's run.
+        private static void ShowAgentNotification(string message, int timeoutMs)
+        {
+            if (!SharedSettings.SuppressAgentNotifications) Globals.Ribbons.Ribbon1.ShowNotification(message, timeoutMs);
         }
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
