@@ -29,6 +29,7 @@ namespace WordOllama.Tests
         /// </summary>
         [Theory]
         [InlineData(false, "insert_image", "{'base64_data':'" + Png + "','width':20}", "✅ 图片已插入到文档末尾，宽度 20pt。", null)]
+        [InlineData(false, "insert_image", "{'base64_data':'" + Png + "','paragraph_index':2}", "✅ 图片已插入到段落 2，原始尺寸。", null)]
         [InlineData(false, "apply_style", "{'paragraph_index':4,'style_name':'标题 2'}", "已将段落 4 设为 标题 2 样式", null)]
         [InlineData(false, "get_document_outline", "{}", "共 2 个标题", null)]
         [InlineData(false, "add_comment", "{'paragraph_index':2,'text_to_comment':'甲方','comment':'谁'}", "批注添加成功", null)]
@@ -36,6 +37,7 @@ namespace WordOllama.Tests
         [InlineData(false, "insert_at_cursor", "{'text':'首','new_paragraph':false}", "已在光标位置插入文本", "第1条>首")]
         [InlineData(false, "replace_paragraph", "{'paragraph_index':4,'new_text':'无违约金。'}", "成功替换段落 4", "违约金30%>无违约金")]
         [InlineData(false, "find_replace", "{'find_text':'甲方','replace_text':'甲方公司'}", "共替换 1 处", "甲方>甲方公司")]
+        [InlineData(false, "find_replace", "{'find_text':'第2条','replace_text':'第1条'}", "共替换 1 处", "第2条>第1条")]
         [InlineData(false, "insert_text_at_end", "{'text':'附则'}", "成功在文档末尾插入文本", "30%。>30%。|附则")]
         [InlineData(false, "search_text", "{'keyword':'违约'}", "段落 3: 第2条 违约\n段落 4: 违约金30%。", null)]
         [InlineData(false, "get_doc_overview", "{}", "文档共 4 段", null)]

@@ -345,9 +345,11 @@ namespace WordOllama.lib
                 // 链接 [text](url)
                 (@"\[([^\]]+)\]\(([^)]+)\)", (m, s, l) => {
                     var url = m.Groups[2].Value;
+                    // An address the Uri parser rejects leaves the link without a target.
+                    Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out var navigateUri);
                     var hyperlink = new Hyperlink(new System.Windows.Documents.Run(m.Groups[1].Value))
                     {
-                        NavigateUri = new Uri(url, UriKind.RelativeOrAbsolute),
+                        NavigateUri = navigateUri,
                         IsEnabled = true
                     };
                     hyperlink.RequestNavigate += (sender, args) => {
@@ -400,9 +402,9 @@ namespace WordOllama.lib
                     if (endIdx > 0)
                     {
                         string segment = text.Substring(idx, endIdx);
-                        // 去掉尾部的 Markdown 硬换行标记（2 空格 + \n）
+                        // 去掉尾部的 Markdown 硬换行标记（2 空格），保留换行
                         if (segment.EndsWith("  \n"))
-                            segment = segment.Substring(0, segment.Length - 3);
+                            segment = segment.Remove(segment.Length - 3, 2);
                         inlines.Add(new Run(segment));
                         idx += endIdx;
                     }

@@ -45,11 +45,15 @@ namespace Microsoft.Office.Interop.Word
         public int Count => _items.Count;
         public InlineShape this[int Index] => _items[Index - 1];
 
-        /// <summary>Records the picture at Range's start. The file is read, as Word does, so a missing file throws.</summary>
+        /// <summary>
+        /// Records the picture at Range's start. The file is read, as Word does, so a missing file throws;
+        /// a range that is not collapsed is replaced by the picture.
+        /// </summary>
         public InlineShape AddPicture(string FileName, ref object LinkToFile, ref object SaveWithDocument, ref object Range)
         {
             File.ReadAllBytes(FileName);
             var r = (Range)Range;
+            if (r.End > r.Start) r.Text = "";
             var shape = new InlineShape { FileName = FileName, Range = r.Doc.Range(r.Start, r.Start) };
             _items.Add(shape);
             return shape;

@@ -46,6 +46,7 @@ namespace WordOllama.lib.Tools
             find.MatchCase = false;
             find.MatchWildcards = false;
             find.Forward = true;
+            find.Wrap = Word.WdFindWrap.wdFindStop;
 
             // Execute returns true only if the text occurs in the paragraph, case-insensitively
             // and without wildcards.

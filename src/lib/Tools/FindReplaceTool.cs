@@ -55,20 +55,21 @@ namespace WordOllama.lib.Tools
                 range.Find.Wrap = Word.WdFindWrap.wdFindContinue;
 
                 int count = 0;
-                // One Execute with the Find settings set above. A second replace-all would replace
-                // again inside replacements that contain the find text.
-                range.Find.Execute(Replace: Word.WdReplace.wdReplaceAll);
-
-                // Count occurrences of the replacement text
+                // Count occurrences of the find text before replacing, stopping at the document end
                 var verifyRange = doc.Range();
                 verifyRange.Find.ClearFormatting();
-                verifyRange.Find.Text = replaceText;
+                verifyRange.Find.Text = findText;
                 verifyRange.Find.MatchCase = matchCase;
                 verifyRange.Find.Forward = true;
+                verifyRange.Find.Wrap = Word.WdFindWrap.wdFindStop;
                 while (verifyRange.Find.Execute())
                 {
                     count++;
                 }
+
+                // One Execute with the Find settings set above. A second replace-all would replace
+                // again inside replacements that contain the find text.
+                range.Find.Execute(Replace: Word.WdReplace.wdReplaceAll);
 
                 // Afterwards the view moves to the start of the document, since there is no single
                 // edited spot.

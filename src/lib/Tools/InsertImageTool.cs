@@ -122,7 +122,7 @@ namespace WordOllama.lib.Tools
                     byte[] array = Convert.FromBase64String(payload);
                     // The extension only gives Word a file-name hint. The bytes are written as
                     // decoded, whatever their real format is.
-                    tempFile = Path.GetTempFileName() + ".png";
+                    tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
                     File.WriteAllBytes(tempFile, array);
                     filePath = tempFile;
                 }
@@ -139,7 +139,9 @@ namespace WordOllama.lib.Tools
                     // end-of-document branch rather than failing.
                     if (paraIndex.HasValue && paraIndex.Value >= 1 && paraIndex.Value <= doc.Paragraphs.Count)
                     {
-                        r = doc.Paragraphs[paraIndex.Value].Range;
+                        // Collapsed to the paragraph's start, so the picture goes in before its text.
+                        Start = End = doc.Paragraphs[paraIndex.Value].Range.Start;
+                        r = doc.Range(ref Start, ref End);
                     }
                     else
                     {

@@ -39,6 +39,7 @@ namespace WordOllama.lib.Tools
             range.Find.ClearFormatting();
             range.Find.Text = keyword;
             range.Find.Forward = true;
+            range.Find.Wrap = WdFindWrap.wdFindStop;
 
             var results = new List<string>();
             // Find moves range onto each hit; the end is captured first so that later narrowing

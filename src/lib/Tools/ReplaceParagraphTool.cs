@@ -41,8 +41,8 @@ namespace WordOllama.lib.Tools
             var paragraph = doc.Paragraphs[paraIndex].Range;
 
             // The range includes the paragraph mark, so a "\r" is appended to keep the paragraph
-            // from merging with the next one.
-            paragraph.Text = newText + "\r";
+            // from merging with the next one; the last paragraph keeps the document's final mark.
+            paragraph.Text = newText + (paragraph.End == doc.Content.End ? "" : "\r");
 
             DocumentAgent.FocusOnRange(paragraph, app);
             return $"成功替换段落 {paraIndex} 的内容。";

@@ -315,6 +315,7 @@ namespace WordOllama.lib.Tools
             findObj.MatchCase = false;
             findObj.MatchWildcards = false;
             findObj.Forward = true;
+            findObj.Wrap = Word.WdFindWrap.wdFindStop;
 
             findObj.Replacement.ClearFormatting();
             findObj.Replacement.Text = newText;
@@ -324,8 +325,8 @@ namespace WordOllama.lib.Tools
             object replaceAll = Word.WdReplace.wdReplaceOne;
             object missing = Type.Missing;
 
-            // Because Find was taken from the paragraph range, the search is limited to that
-            // paragraph, and Execute returns false when nothing is replaced.
+            // Because Find was taken from the paragraph range and does not wrap, the search is
+            // limited to that paragraph, and Execute returns false when nothing is replaced.
             bool found = findObj.Execute(
                 ref missing, ref missing, ref missing, ref missing,
                 ref missing, ref missing, ref missing, ref missing,
@@ -483,8 +484,8 @@ namespace WordOllama.lib.Tools
         public string Execute(JObject parameters, Word.Document doc, Word.Application app)
         {
             string keyword = parameters["keyword"]?.ToString()?.Trim() ?? "";
-            // An unrecognised colour falls back to yellow, while the reply text below describes
-            // any other non-listed value as turquoise.
+            // An unrecognised colour falls back to yellow, and the reply text below describes it
+            // so.
             string colorName = parameters["color"]?.ToString()?.ToLower() ?? "yellow";
             string reason = parameters["reason"]?.ToString() ?? "";
 
@@ -511,6 +512,7 @@ namespace WordOllama.lib.Tools
             searchRange.Find.MatchCase = false;
             searchRange.Find.MatchWildcards = false;
             searchRange.Find.MatchWholeWord = false;
+            searchRange.Find.Wrap = Word.WdFindWrap.wdFindStop;
 
             // The end of the whole document is captured before searching, because each successful
             // Find shrinks searchRange to the match.
@@ -560,7 +562,7 @@ namespace WordOllama.lib.Tools
             if (highlightRanges.Count > 0)
                 DocumentAgent.FocusOnRange(highlightRanges[0], app);
 
-            string colorDesc = colorName == "yellow" ? "黄色（注意）" : colorName == "red" ? "红色（高危）" : colorName == "green" ? "绿色（已确认）" : "青色（参考）";
+            string colorDesc = color == Word.WdColorIndex.wdYellow ? "黄色（注意）" : color == Word.WdColorIndex.wdRed ? "红色（高危）" : color == Word.WdColorIndex.wdBrightGreen ? "绿色（已确认）" : "青色（参考）";
             return $"已对文档中 {count} 处 \"{keyword}\" 进行{colorDesc}高亮" + (string.IsNullOrEmpty(reason) ? "。" : $"，并添加批注：\"{reason}\"。");
         }
     }
