@@ -263,7 +263,7 @@ namespace WordOllama.NewUI
         {
             var btn = new System.Windows.Controls.Button
             {
-                Content = CreateCommandItemContent("📋 " + skillName, "skill"),
+                Content = CreateCommandItemContent("📋 " + skillName, description),
                 Style = (Style)FindResource("MaterialDesignFlatButton"),
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 Tag = SkillPrefix + skillName,
@@ -537,9 +537,10 @@ namespace WordOllama.NewUI
             // This guard means any caller that wants to restart must clear _isRunning first.
             if (_isRunning) return;
             _isRunning = true;
-            // A new token source is created per task; the finally block disposes it and sets it to
-            // null, so Cancel calls elsewhere use the null-conditional form.
-            _cts = new System.Threading.CancellationTokenSource();
+            // A new token source is created per task; the finally block disposes it and, unless a
+            // restarted task has taken its place, sets it to null, so Cancel calls elsewhere use
+            // the null-conditional form.
+            var cts = _cts = new System.Threading.CancellationTokenSource();
             _stepCounter = 0;
             _bufferedThought = null;
             _bufferedAction = null;
@@ -706,12 +707,12 @@ namespace WordOllama.NewUI
 
                 // Runs the agent loop; events fire off the UI thread, so every handler above
                 // marshals through Dispatcher.Invoke before touching the chat or status bar.
-                await _agent.ExecuteAsync(requirement, _cts.Token, isResume);
+                await _agent.ExecuteAsync(requirement, cts.Token, isResume);
             }
             catch (System.OperationCanceledException)
             {
                 Dispatcher.Invoke(() => AddAgentBubble(Properties.Resources.Agent_Cancelled));
-                _agent?.SetUserResponse("[用户取消了任务]");
+                if (_cts == cts) _agent?.SetUserResponse("[用户取消了任务]");
             }
             catch (Exception ex)
             {
@@ -726,19 +727,23 @@ namespace WordOllama.NewUI
             }
             finally
             {
-                // Always resets state, even on error or cancel, so a later send can start a task
-                // and a stale image is not attached to it.
-                _isRunning = false;
-                _isWaitingForResponse = false;
-                WordOllama.lib.DocumentAgent.PendingImageBase64 = null;
-                Dispatcher.Invoke(() =>
+                // Resets state, even on error or cancel, so a later send can start a task and a
+                // stale image is not attached to it; a run replaced by a restarted task leaves the
+                // new task's state alone.
+                cts.Dispose();
+                if (_cts == cts)
                 {
-                    btnCancelTask.Visibility = Visibility.Collapsed;
-                    statusBarCard.Visibility = Visibility.Collapsed;
-                    typingIndicator.Visibility = Visibility.Collapsed;
-                });
-                _cts?.Dispose();
-                _cts = null;
+                    _isRunning = false;
+                    _isWaitingForResponse = false;
+                    WordOllama.lib.DocumentAgent.PendingImageBase64 = null;
+                    Dispatcher.Invoke(() =>
+                    {
+                        btnCancelTask.Visibility = Visibility.Collapsed;
+                        statusBarCard.Visibility = Visibility.Collapsed;
+                        typingIndicator.Visibility = Visibility.Collapsed;
+                    });
+                    _cts = null;
+                }
             }
         }
 

@@ -144,6 +144,8 @@ namespace WordOllama.NewUI
 
             _isRunning = true;
             _cts = new CancellationTokenSource();
+            // The token is taken now, because Cancel may drop _cts while the tools are loading.
+            var token = _cts.Token;
             btnStart.IsEnabled = false;
             btnCancel.IsEnabled = true;
             lstLog.Items.Clear();
@@ -292,7 +294,7 @@ namespace WordOllama.NewUI
 
             try
             {
-                await _agent.ExecuteAsync(txtRequirement.Text, _cts.Token, isResuming);
+                await _agent.ExecuteAsync(txtRequirement.Text, token, isResuming);
             }
             catch (OperationCanceledException)
             {

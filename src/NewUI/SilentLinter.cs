@@ -24,6 +24,8 @@ namespace WordOllama.NewUI
 
         // 段落快照：index -> text（按段落号记录）
         private Dictionary<int, string> _snapshotByIndex = new Dictionary<int, string>();
+        // Set once a snapshot has been read from a document, even an empty one.
+        private bool _hasSnapshot;
 
         // 边界状态标记
         private DateTime _lastInspection = DateTime.MinValue;
@@ -64,8 +66,9 @@ namespace WordOllama.NewUI
             // 捕获初始快照，作为后续比较的基准
             try
             {
-                // With an empty snapshot FindChangedParagraphs reports nothing. The snapshot is
-                // otherwise retaken after a review and when Word's active document changes.
+                // Until a snapshot is read from a document FindChangedParagraphs reports nothing.
+                // The snapshot is otherwise retaken at a review and when Word's active document
+                // changes.
                 CaptureSnapshot();
             }
             catch
@@ -121,10 +124,12 @@ namespace WordOllama.NewUI
             // paragraph indices, so one inserted paragraph makes every later paragraph look
             // changed.
             _snapshotByIndex.Clear();
+            _hasSnapshot = false;
             try
             {
                 var doc = _app.ActiveDocument;
                 if (doc == null) return;
+                _hasSnapshot = true;
 
                 int paraCount = doc.Paragraphs.Count;
                 for (int i = 1; i <= paraCount; i++)
@@ -168,10 +173,11 @@ namespace WordOllama.NewUI
             // 防止重入
             if (!await _inspectionLock.WaitAsync(0)) return;
 
+            Dictionary<int, string> previousSnapshot = null;
             try
             {
-                // On an exception the snapshot is not retaken, so the same paragraphs are sent
-                // again on a later tick.
+                // On an exception the earlier snapshot is put back, so the same paragraphs are
+                // sent again on a later tick.
                 var changedParagraphs = FindChangedParagraphs(doc);
                 if (changedParagraphs.Count == 0) return;
 
@@ -194,6 +200,13 @@ namespace WordOllama.NewUI
 
                 string prompt = "你是一个中文文档审查助手。检查以下段落是否有明显的错别字、语法错误或格式问题。只输出有问题的地方，格式为「段落: 问题描述」。如果没有问题，只输出「OK」。\n\n" + changedText;
 
+                // 更新快照: retaken before the model call, so edits made while it runs are reviewed
+                // on a later tick; changed paragraphs beyond the five sent stay out of it.
+                previousSnapshot = new Dictionary<int, string>(_snapshotByIndex);
+                CaptureSnapshot();
+                foreach (var key in _snapshotByIndex.Where(kv => changedParagraphs.Skip(5).Contains(kv.Value)).Select(kv => kv.Key).ToList())
+                    _snapshotByIndex.Remove(key);
+
                 // No ConfigureAwait, so the pane updates and Word calls after this run back on the
                 // UI thread.
                 string result = await _smallModelCall(prompt);
@@ -212,12 +225,14 @@ namespace WordOllama.NewUI
                     _taskPane?.AppendLog($"✅ 静默审查通过，未发现问题。");
                     _taskPane?.SetFinalMessage($"静默审查通过");
                 }
-
-                // 更新快照
-                CaptureSnapshot();
             }
             catch (Exception ex)
             {
+                if (previousSnapshot != null)
+                {
+                    _snapshotByIndex = previousSnapshot;
+                    _hasSnapshot = true;
+                }
                 _taskPane?.AppendLog($"❌ 静默审查异常：{ex.Message}");
                 _taskPane?.SetFinalMessage("静默审查异常");
             }
@@ -235,8 +250,9 @@ namespace WordOllama.NewUI
             try
             {
                 int paraCount = doc.Paragraphs.Count;
-                // With no snapshot, every paragraph would count as new, so nothing is reported.
-                if (paraCount == 0 || _snapshotByIndex.Count == 0) return changed;
+                // With no snapshot, every paragraph would count as new, so nothing is reported. A
+                // snapshot of an empty document counts, so text typed into it is reviewed.
+                if (paraCount == 0 || !_hasSnapshot) return changed;
 
                 int midIdx = 1;
                 int endIdx;

@@ -92,7 +92,8 @@ namespace WordOllama.NewUI
 
         protected override void OnHandleDestroyed(EventArgs e)
         {
-            if (elementHost != null)
+            // A handle destroyed only to be recreated keeps its WPF host.
+            if (elementHost != null && !RecreatingHandle)
             {
                 // 释放WPF控件
                 elementHost.Child = null;
