@@ -90,10 +90,11 @@ namespace WordOllama.Forms
         /// <summary>
         /// Buttons are disabled for the duration of the request so a second send or a clear cannot
         /// change chatHistory mid-call. Ctrl+Enter still reaches this method while a reply is
-        /// pending.
+        /// pending, and returns while the send button is disabled.
         /// </summary>
         private async void SendMessages()
         {
+            if (!SendButton.IsEnabled) return;
             // Whitespace-only input is answered by a local bubble and never added to chatHistory.
             if (string.IsNullOrWhiteSpace(UserInputTextBox.Text))
             {

@@ -135,8 +135,9 @@ namespace WordOllama.ViewModels
             if (startIndex >= 0)
             {
                 // This skips the rest of the opening fence line, so the body starts on the line
-                // after it.
-                startIndex = response.IndexOf('\n', startIndex) + 1;
+                // after it, or right after the fence when no line break follows it.
+                int lineEnd = response.IndexOf('\n', startIndex);
+                startIndex = lineEnd >= 0 ? lineEnd + 1 : startIndex + "```html".Length;
                 int endIndex = response.IndexOf("```", startIndex);
                 // With no closing fence after the body, the code falls through to the tag search
                 // below.
