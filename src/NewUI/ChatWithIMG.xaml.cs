@@ -214,7 +214,7 @@ namespace WordOllama.NewUI
             // Any state other than the global radio button checked, including neither checked, is
             // stored as "Select".
             SharedSettings.IMGMode = IMGGlobalModel.IsChecked == true ? "Global" : "Select";
-            IMGModelNow.Text = IMGGlobalModel.IsChecked == true ? Properties.Resources.当前模型全局模式 : IMGModel.Text;
+            IMGModelNow.Text = IMGGlobalModel.IsChecked == true ? Properties.Resources.当前模型全局模式 : Properties.Resources.当前模型 + IMGModel.Text;
         }
     }
 }

@@ -109,7 +109,7 @@ namespace WordOllama.NewUI
             SharedSettings.HTMLEndPint = HTMLEndPoint.Text;
             SharedSettings.HTMLAPIKEY = HTMLAPIKEY.Password;
             SharedSettings.HTMLMode = HTMLGlobalModel.IsChecked == true ? "Global" : "Select";
-            HTMLModelNow.Text = HTMLGlobalModel.IsChecked == true ? Properties.Resources.当前模型全局模式 : HTMLModel.Text;
+            HTMLModelNow.Text = HTMLGlobalModel.IsChecked == true ? Properties.Resources.当前模型全局模式 : Properties.Resources.当前模型 + HTMLModel.Text;
         }
 
         private void InitializeControls()
@@ -184,7 +184,7 @@ namespace WordOllama.NewUI
                 // 原始提示词
                 string content = Properties.Resources.你是一名全栈专家擅长为用户生成所需的HTML5应用你生成的应用应该有专业的HTML5CSS和JavaScript你需要全部输出成完整的HTML不要把CSS和JS分开文件输出页面应该是自适应的你输出的应该以Html代码为格式除了注释外不要生成任何说明文字以下为用户需求 + promptTextBox.Text;
 
-                if (string.IsNullOrWhiteSpace(content))
+                if (string.IsNullOrWhiteSpace(promptTextBox.Text))
                 {
                     MessageBox.Show(Properties.Resources.请输入提示词, Properties.Resources.提示, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;

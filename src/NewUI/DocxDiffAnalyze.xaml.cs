@@ -78,6 +78,7 @@ namespace WordOllama.NewUI
                     _outputDoc.Application.Visible = true;
                     _outputDoc.Activate();
                 });
+                lblStatus.Text = "对比分析完成";
             }
             catch (Exception ex)
             {
@@ -86,9 +87,6 @@ namespace WordOllama.NewUI
             finally
             {
                 BtnCompare.IsEnabled = true;
-                // This message also shows after an error, because the finally block runs whether
-                // or not the analysis succeeded.
-                lblStatus.Text = "对比分析完成";
             }
         }
     }

@@ -119,8 +119,9 @@ namespace WordOllama.NewUI
             var numMatch = System.Text.RegularExpressions.Regex.Match(input, @"\d+");
             if (numMatch.Success)
             {
-                // Digits beyond int range make int.Parse throw here, outside the search try block.
-                int number = int.Parse(numMatch.Value);
+                // Numbers past 9999, which NumberToChinese does not reach, are kept in digits.
+                if (!int.TryParse(numMatch.Value, out int number) || number > 9999)
+                    return "第" + numMatch.Value + "条";
                 // Only the first digit run is used: "12-3" becomes 第十二条.
                 return "第" + NumberToChinese(number) + "条";
             }
@@ -204,15 +205,17 @@ namespace WordOllama.NewUI
 
         private void ShowCopyHint(string articleNumber)
         {
-            // Restored after two seconds, overwriting any status set in between, such as a new
+            // Restored after two seconds, unless a status was set in between, such as a new
             // search result.
             string orig = lblStatus.Text;
-            lblStatus.Text = $"✅ 已复制：{articleNumber}";
+            string hint = $"✅ 已复制：{articleNumber}";
+            lblStatus.Text = hint;
 
             Dispatcher.InvokeAsync(async () =>
             {
                 await System.Threading.Tasks.Task.Delay(2000);
-                lblStatus.Text = orig;
+                if (lblStatus.Text == hint)
+                    lblStatus.Text = orig;
             });
         }
     }

@@ -310,9 +310,11 @@ namespace WordOllama.NewUI
                             // Each line is one JSON status object. Awaiting the dispatcher keeps
                             // the updates in order.
                             await this.Dispatcher.InvokeAsync(() => UpdateUI(line));
+                            // The server reports a failed pull as an error line under a success status.
+                            var pullError = JObject.Parse(line)["error"];
+                            if (pullError != null) throw new Exception(pullError.ToString());
                         }
-                        // Reached when the stream ends without throwing, whatever the last status
-                        // line said.
+                        // Reached when the stream ends without an error line.
                         MessageBox.Show(modelName + Properties.Resources.下载完成, Properties.Resources.下载成功, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     }
                 }
@@ -499,10 +501,8 @@ namespace WordOllama.NewUI
         {
             try
             {
-                string userName = Environment.UserName;
-                // Built from the user name rather than from LocalApplicationData, so it names the
-                // same folder only under the standard profile layout.
-                string folderPath = $"C:\\Users\\{userName}\\AppData\\Local\\WordOllama";
+                // The folder AppConfig keeps config.json in.
+                string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama");
                 if (!Directory.Exists(folderPath))
                 {
                     Directory.CreateDirectory(folderPath);
@@ -675,7 +675,7 @@ namespace WordOllama.NewUI
                 if (result == MessageBoxResult.Yes)
                 {
                     // 删除选中的模型
-                    ChatGPTModelsJson.Remove(ChatGPTModelsJson.FirstOrDefault(m => m["ModelName"].ToString() == selectedModel.ModelName));
+                    ChatGPTModelsJson.RemoveAt(ChatGPTModels.IndexOf(selectedModel));
                     SaveChatGPTModelsToFile();
                     ResetChatGPTModelsDataFrame();
                     MessageBox.Show(Properties.Resources.模型已删除);
@@ -692,9 +692,9 @@ namespace WordOllama.NewUI
             ChatGPTModelInfo selectedModel = ChatGPTModelDetails.SelectedItem as ChatGPTModelInfo;
             if (selectedModel != null)
             {
-                // Matched by ModelName as well, so with duplicate names the first entry's endpoint
-                // and key are loaded.
-                var selectedModelJson = ChatGPTModelsJson.FirstOrDefault(model => model["ModelName"].ToString() == selectedModel.ModelName);
+                // The grid lists the entries in file order, so the row's position finds its entry,
+                // also among entries sharing a model name.
+                var selectedModelJson = ChatGPTModelsJson.ElementAtOrDefault(ChatGPTModels.IndexOf(selectedModel));
 
                 if (selectedModelJson != null)
                 {
@@ -729,16 +729,14 @@ namespace WordOllama.NewUI
             // The inverse of the LangMode mapping used on load; "默认" (index 0) loads back as 0.
             SharedSettings.LanguageMode = LangMode.SelectedIndex switch { 1 => "Chinese", 2 => "English", 3 => "Auto", _ => "Default" };
             SharedSettings.OllamaEndPoint = OllamaEndPoint.Text;
-            // Convert.ToInt32 throws on empty or non-numeric text. Nothing here catches it, and
-            // the settings assigned above stay changed in memory without SaveSettings being
-            // called.
-            SharedSettings.OllamaMaxToken = Convert.ToInt32(OllamaMaxToken.Text);
+            // Empty or non-numeric max tokens leave the earlier value in place.
+            if (int.TryParse(OllamaMaxToken.Text, out int ollamaMaxToken)) SharedSettings.OllamaMaxToken = ollamaMaxToken;
             SharedSettings.OllamaTemperature = OllamaTemperatureSettingSlider.Value;
-            // SelectedValue is null when no Ollama model is selected, and ToString then throws.
-            SharedSettings.OllamaModel = OllamaModelSeletor.SelectedValue.ToString();
+            // With no Ollama model selected, e.g. while Ollama is not running, the earlier model stays.
+            SharedSettings.OllamaModel = OllamaModelSeletor.SelectedValue?.ToString() ?? SharedSettings.OllamaModel;
 
             SharedSettings.ChatGPTEndPoint = ChatGPTEndPoint.Text;
-            SharedSettings.ChatGPTMaxToken = Convert.ToInt32(ChatGPTMaxToken.Text);
+            if (int.TryParse(ChatGPTMaxToken.Text, out int chatGPTMaxToken)) SharedSettings.ChatGPTMaxToken = chatGPTMaxToken;
             SharedSettings.ChatGPTTemperature = ChatGPTTemperatureSettingSlider.Value;
             SharedSettings.ChatGPTKey = ChatGPTAPIKey.Password;
             SharedSettings.ChatGPTModel = ChatGPTModel.Text;
@@ -814,8 +812,7 @@ namespace WordOllama.NewUI
                         {
                             // With no variable set, the models are taken from the per-user
                             // .ollama\models folder.
-                            string userName = Environment.UserName;
-                            string defaultModelPath = $"C:\\Users\\{userName}\\.ollama\\models";
+                            string defaultModelPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ollama", "models");
                             MoveFilesAndFolders(defaultModelPath, variableValue);
                         }
 
@@ -891,8 +888,7 @@ namespace WordOllama.NewUI
                     MessageBoxResult result = MessageBox.Show(Properties.Resources.恢复成功需要移动原有模型文件吗, Properties.Resources.移动模型文件, MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (result == MessageBoxResult.Yes)
                     {
-                        string userName = Environment.UserName;
-                        string defaultModelPath = $"C:\\Users\\{userName}\\.ollama\\models";
+                        string defaultModelPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ollama", "models");
                         // The move goes from the custom folder back to the per-user default
                         // folder, the reverse of SetEnvironmentVariableButton_Click.
                         MoveFilesAndFolders(oldOllamaModels, defaultModelPath);
@@ -1285,8 +1281,8 @@ namespace WordOllama.NewUI
 
         private void LoadMcpServers()
         {
-            // Cleared first, so a missing file or a parse error leaves an empty list. The bare
-            // catch hides the error.
+            // Cleared first, so a missing file or a parse error leaves an empty list. A file that
+            // can't be read is reported and is not overwritten by SaveMcpServers.
             _mcpServers.Clear();
             try
             {
@@ -1306,16 +1302,25 @@ namespace WordOllama.NewUI
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _mcpConfigUnreadable = true;
+                System.Windows.MessageBox.Show($"读取 MCP 配置失败：{ex.Message}", "错误",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             // Rebinding the same collection each time is harmless; the grid follows it through
             // ObservableCollection.
             McpServerDataGrid.ItemsSource = _mcpServers;
         }
 
+        private bool _mcpConfigUnreadable;
+
         private void SaveMcpServers()
         {
             try
             {
+                if (_mcpConfigUnreadable)
+                    throw new InvalidOperationException("MCP 配置文件无法读取，未覆盖：" + _mcpConfigPath);
                 var dir = System.IO.Path.GetDirectoryName(_mcpConfigPath);
                 if (!System.IO.Directory.Exists(dir))
                     System.IO.Directory.CreateDirectory(dir);
@@ -1333,7 +1338,11 @@ namespace WordOllama.NewUI
                 }
                 System.IO.File.WriteAllText(_mcpConfigPath, arr.ToString(Newtonsoft.Json.Formatting.Indented));
             }
-            catch { }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"保存失败：{ex.Message}", "错误",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
