@@ -502,7 +502,7 @@ namespace WordOllama.NewUI
             try
             {
                 // The folder AppConfig keeps config.json in.
-                string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama");
+                string folderPath = AppConfig.ConfigDir;
                 if (!Directory.Exists(folderPath))
                 {
                     Directory.CreateDirectory(folderPath);

@@ -201,10 +201,10 @@ namespace WordOllama.NewUI
                 string prompt = "你是一个中文文档审查助手。检查以下段落是否有明显的错别字、语法错误或格式问题。只输出有问题的地方，格式为「段落: 问题描述」。如果没有问题，只输出「OK」。\n\n" + changedText;
 
                 // 更新快照: retaken before the model call, so edits made while it runs are reviewed
-                // on a later tick; changed paragraphs beyond the five sent stay out of it.
+                // on a later tick; changed paragraphs beyond those sent stay out of it.
                 previousSnapshot = new Dictionary<int, string>(_snapshotByIndex);
                 CaptureSnapshot();
-                foreach (var key in _snapshotByIndex.Where(kv => changedParagraphs.Skip(5).Contains(kv.Value)).Select(kv => kv.Key).ToList())
+                foreach (var key in _snapshotByIndex.Where(kv => changedParagraphs.Skip(count).Contains(kv.Value)).Select(kv => kv.Key).ToList())
                     _snapshotByIndex.Remove(key);
 
                 // No ConfigureAwait, so the pane updates and Word calls after this run back on the

@@ -10,7 +10,7 @@ namespace WordOllama.lib
     /// </summary>
     public class AppConfig
     {
-        private static readonly string ConfigDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama");
+        internal static readonly string ConfigDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama");
         private static readonly string ConfigPath = Path.Combine(ConfigDir, "config.json");
         private static readonly object _lock = new object();
         private static AppConfig _instance;
