@@ -135,7 +135,7 @@ namespace WordOllama.lib
                     DiffChanges = null;
                     // 更新 system prompt（刷新文档快照）
                     string resumedPrompt = BuildSystemPrompt(userRequirement);
-                    if (_chatHistory.Count > 0 && _chatHistory[0].TryGetValue("role", out var r0) && r0 == "system")
+                    if (_chatHistory.Count > 0 && _chatHistory[0].TryGetValue("role", out var firstRole) && firstRole == "system")
                         _chatHistory[0]["content"] = resumedPrompt;
                     else
                         _chatHistory.Insert(0, new Dictionary<string, string> { { "role", "system" }, { "content", resumedPrompt } });
@@ -218,7 +218,7 @@ namespace WordOllama.lib
 
                     _ct.ThrowIfCancellationRequested();
                     iteration++;
-                    ProgressChanged?.Invoke(iteration, _maxIterations == 0 ? 0 : _maxIterations);
+                    ProgressChanged?.Invoke(iteration, _maxIterations);
                     ReportStatus(string.Format(Properties.Resources.Agent_StatusRound, iteration, _maxIterations == 0 ? "" : $"/{_maxIterations}"));
 
                     // === 超限检测：连续失败次数过多，主动请求用户指导 ===
@@ -419,7 +419,7 @@ namespace WordOllama.lib
                         }
                         else if (currentDecision.Action == "insert_text_at_end")
                         {
-                            _completedMilestones.Add($"末尾插入文本");
+                            _completedMilestones.Add("末尾插入文本");
                         }
                     }
 
@@ -578,10 +578,10 @@ If the task is completed, set action to ""finish"" and done to true.";
         // ============================================================
         private string ExecuteToolSafe(string action, JObject parameters)
         {
-            var disp = Application.Current?.Dispatcher ?? _mainDispatcher;
-            if (disp != null && !disp.CheckAccess())
+            var dispatcher = Application.Current?.Dispatcher ?? _mainDispatcher;
+            if (dispatcher != null && !dispatcher.CheckAccess())
             {
-                return disp.Invoke(() => ExecuteToolCore(action, parameters));
+                return dispatcher.Invoke(() => ExecuteToolCore(action, parameters));
             }
             return ExecuteToolCore(action, parameters);
         }
@@ -747,13 +747,13 @@ If the task is completed, set action to ""finish"" and done to true.";
                     }
                 }
 
-                var jo = JObject.Parse(cleanedJson);
+                var decisionJson = JObject.Parse(cleanedJson);
                 return new AgentDecision
                 {
-                    Thought = jo["thought"]?.ToString() ?? "",
-                    Action = jo["action"]?.ToString() ?? "",
-                    Params = jo["params"] as JObject ?? new JObject(),
-                    Done = jo["done"]?.ToObject<bool>() ?? false
+                    Thought = decisionJson["thought"]?.ToString() ?? "",
+                    Action = decisionJson["action"]?.ToString() ?? "",
+                    Params = decisionJson["params"] as JObject ?? new JObject(),
+                    Done = decisionJson["done"]?.ToObject<bool>() ?? false
                 };
             }
             catch (Exception ex)
@@ -885,14 +885,14 @@ If the task is completed, set action to ""finish"" and done to true.";
 
             const int keepRecent = 4; // 为了更好地保留操作上下文，最近保留2轮交互（4条消息）
             const int systemCount = 2;
-            int totalNonSystem = _chatHistory.Count - keepRecent;
-            if (totalNonSystem <= systemCount) return;
+            int recentStart = _chatHistory.Count - keepRecent;
+            if (recentStart <= systemCount) return;
 
             bool isEn = (WordOllama.Forms.SharedSettings.LanguageMode ?? "") == "English";
 
             // --- 构建已完成操作列表 ---
             var actionLogLines = new List<string>();
-            for (int i = systemCount; i < totalNonSystem; i++)
+            for (int i = systemCount; i < recentStart; i++)
             {
                 var msg = _chatHistory[i];
                 string content = msg["content"];
@@ -938,7 +938,7 @@ If the task is completed, set action to ""finish"" and done to true.";
             }
 
             // 移除系统提示之后的所有消息（保留 systemCount 条系统消息 + 最近 keepRecent 条）
-            int toRemove = totalNonSystem - systemCount;
+            int toRemove = recentStart - systemCount;
             _chatHistory.RemoveRange(systemCount, toRemove);
             _chatHistory.Insert(systemCount, new Dictionary<string, string> { { "role", "user" }, { "content", summary } });
 

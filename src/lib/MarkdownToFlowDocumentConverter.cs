@@ -241,8 +241,7 @@ namespace WordOllama.lib
         private Paragraph CreateHeader(string text, int level)
         {
             var para = new Paragraph();
-            double fontSize = level == 2 ? 15 : 14;
-            para.FontSize = fontSize;
+            para.FontSize = level == 2 ? 15 : 14;
             para.FontWeight = FontWeights.SemiBold;
             para.Margin = new Thickness(0, 6, 0, 3);
             para.Inlines.AddRange(ParseInlines(text));
@@ -335,8 +334,7 @@ namespace WordOllama.lib
                         }
                         else
                         {
-                            var bitmap = new BitmapImage(new Uri(url, UriKind.RelativeOrAbsolute));
-                            img.Source = bitmap;
+                            img.Source = new BitmapImage(new Uri(url, UriKind.RelativeOrAbsolute));
                         }
                     }
                     catch { }
@@ -398,15 +396,15 @@ namespace WordOllama.lib
                         }
                     }
 
-                    int endIdx = Math.Min(nextPatternStart - idx, text.Length - idx);
-                    if (endIdx > 0)
+                    int plainLength = Math.Min(nextPatternStart - idx, text.Length - idx);
+                    if (plainLength > 0)
                     {
-                        string segment = text.Substring(idx, endIdx);
+                        string segment = text.Substring(idx, plainLength);
                         // 去掉尾部的 Markdown 硬换行标记（2 空格），保留换行
                         if (segment.EndsWith("  \n"))
                             segment = segment.Remove(segment.Length - 3, 2);
                         inlines.Add(new Run(segment));
-                        idx += endIdx;
+                        idx += plainLength;
                     }
                     else
                     {

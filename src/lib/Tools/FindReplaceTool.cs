@@ -56,13 +56,13 @@ namespace WordOllama.lib.Tools
 
                 int count = 0;
                 // Count occurrences of the find text before replacing, stopping at the document end
-                var verifyRange = doc.Range();
-                verifyRange.Find.ClearFormatting();
-                verifyRange.Find.Text = findText;
-                verifyRange.Find.MatchCase = matchCase;
-                verifyRange.Find.Forward = true;
-                verifyRange.Find.Wrap = Word.WdFindWrap.wdFindStop;
-                while (verifyRange.Find.Execute())
+                var countRange = doc.Range();
+                countRange.Find.ClearFormatting();
+                countRange.Find.Text = findText;
+                countRange.Find.MatchCase = matchCase;
+                countRange.Find.Forward = true;
+                countRange.Find.Wrap = Word.WdFindWrap.wdFindStop;
+                while (countRange.Find.Execute())
                 {
                     count++;
                 }

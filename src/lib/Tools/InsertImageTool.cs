@@ -92,10 +92,10 @@ namespace WordOllama.lib.Tools
 
         public string Execute(JObject parameters, Document doc, Application app)
         {
-            string filePath = ((parameters["file_path"])?.ToString()?.Trim() ?? "");
-            string base64Data = ((parameters["base64_data"])?.ToString()?.Trim() ?? "");
-            int? paraIndex = ((parameters["paragraph_index"]) != null) ? new int?(parameters["paragraph_index"].Value<int>()) : null;
-            double? width = ((parameters["width"]) != null) ? new double?(parameters["width"].Value<double>()) : null;
+            string filePath = parameters["file_path"]?.ToString()?.Trim() ?? "";
+            string base64Data = parameters["base64_data"]?.ToString()?.Trim() ?? "";
+            int? paraIndex = parameters["paragraph_index"]?.Value<int>();
+            double? width = parameters["width"]?.Value<double>();
             // At least one source is required. Whitespace-only values count as missing because
             // they were trimmed.
             if (string.IsNullOrEmpty(filePath) && string.IsNullOrEmpty(base64Data))
@@ -114,16 +114,16 @@ namespace WordOllama.lib.Tools
                     // A data-URI prefix such as "data:image/png;base64," is dropped by cutting at
                     // the first comma. Plain Base64 never contains a comma, so it passes through
                     // unchanged.
-                    int num = payload.IndexOf(',');
-                    if (num >= 0)
+                    int commaIndex = payload.IndexOf(',');
+                    if (commaIndex >= 0)
                     {
-                        payload = payload.Substring(num + 1);
+                        payload = payload.Substring(commaIndex + 1);
                     }
-                    byte[] array = Convert.FromBase64String(payload);
+                    byte[] imageBytes = Convert.FromBase64String(payload);
                     // The extension only gives Word a file-name hint. The bytes are written as
                     // decoded, whatever their real format is.
                     tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
-                    File.WriteAllBytes(tempFile, array);
+                    File.WriteAllBytes(tempFile, imageBytes);
                     filePath = tempFile;
                 }
                 if (!File.Exists(filePath))
@@ -132,46 +132,43 @@ namespace WordOllama.lib.Tools
                 }
                 else
                 {
-                    object Start;
-                    object End;
-                    Range r;
+                    object rangeStart;
+                    object rangeEnd;
+                    Range insertRange;
                     // An index below 1 or past the paragraph count falls through to the
                     // end-of-document branch rather than failing.
                     if (paraIndex.HasValue && paraIndex.Value >= 1 && paraIndex.Value <= doc.Paragraphs.Count)
                     {
                         // Collapsed to the paragraph's start, so the picture goes in before its text.
-                        Start = End = doc.Paragraphs[paraIndex.Value].Range.Start;
-                        r = doc.Range(ref Start, ref End);
+                        rangeStart = rangeEnd = doc.Paragraphs[paraIndex.Value].Range.Start;
+                        insertRange = doc.Range(ref rangeStart, ref rangeEnd);
                     }
                     else
                     {
-                        Document document2 = doc;
                         // Subtracting 1 keeps the collapsed range in front of the document's final
                         // paragraph mark. For example, with Content.End = 120 the picture goes at
                         // position 119.
-                        Start = doc.Content.End - 1;
-                        End = doc.Content.End - 1;
-                        r = document2.Range(ref Start, ref End);
+                        rangeStart = doc.Content.End - 1;
+                        rangeEnd = doc.Content.End - 1;
+                        insertRange = doc.Range(ref rangeStart, ref rangeEnd);
                     }
-                    InlineShapes inlineShapes = doc.InlineShapes;
-                    string fileName = filePath;
                     object linkToFile = Type.Missing;
                     object saveWithDocument = Type.Missing;
-                    object range = r;
+                    object range = insertRange;
                     // With LinkToFile and SaveWithDocument left at Word's defaults, the picture is
                     // embedded rather than linked. That is what lets the temp file be deleted
                     // afterwards.
-                    InlineShape inlineShape = inlineShapes.AddPicture(fileName, ref linkToFile, ref saveWithDocument, ref range);
+                    InlineShape inlineShape = doc.InlineShapes.AddPicture(filePath, ref linkToFile, ref saveWithDocument, ref range);
                     // A zero or negative width is ignored, and the picture keeps its original
                     // size.
                     if (width.HasValue && width.Value > 0.0)
                     {
                         inlineShape.Width = (float)width.Value;
                     }
-                    DocumentAgent.FocusOnRange(r, app);
-                    string infoStr = paraIndex.HasValue ? $"段落 {paraIndex.Value}" : "文档末尾";
-                    string text = (width.HasValue ? $"，宽度 {width.Value}pt" : "，原始尺寸");
-                    result = "✅ 图片已插入到" + infoStr + text + "。";
+                    DocumentAgent.FocusOnRange(insertRange, app);
+                    string positionInfo = paraIndex.HasValue ? $"段落 {paraIndex.Value}" : "文档末尾";
+                    string sizeInfo = width.HasValue ? $"，宽度 {width.Value}pt" : "，原始尺寸";
+                    result = "✅ 图片已插入到" + positionInfo + sizeInfo + "。";
                 }
             }
             catch (Exception ex)

@@ -52,7 +52,7 @@ namespace WordOllama.lib.Tools
                 if (range.Start >= docEnd) break;
 
                 Paragraph para = range.Paragraphs[1];
-                string paraText = para.Range.Text.TrimEnd('\r', (char)7);
+                string paraText = para.Range.Text.TrimEnd('\r', '\x07');
                 string preview = paraText.Length > 50 ? paraText.Substring(0, 50) + "..." : paraText;
 
                 int index = 1;
@@ -102,7 +102,7 @@ namespace WordOllama.lib.Tools
             string preview = "";
             for (int i = 1; i <= Math.Min(2, totalParagraphs); i++)
             {
-                string pText = doc.Paragraphs[i].Range.Text?.TrimEnd('\r', (char)7) ?? "";
+                string pText = doc.Paragraphs[i].Range.Text?.TrimEnd('\r', '\x07') ?? "";
                 preview += $"段落{i}: {pText}\n";
             }
 
@@ -138,7 +138,7 @@ namespace WordOllama.lib.Tools
         {
             // Word returns the character at the cursor for a collapsed selection; whitespace-only
             // text counts as no selection.
-            string selectedText = app.Selection.Text?.TrimEnd('\r', (char)7);
+            string selectedText = app.Selection.Text?.TrimEnd('\r', '\x07');
             if (string.IsNullOrWhiteSpace(selectedText))
                 return "当前没有选中任何文本，光标仅处于插入点状态。";
             return "当前选中的文本是：\n" + selectedText;
@@ -293,7 +293,7 @@ namespace WordOllama.lib.Tools
                 // Reads the whole block but keeps only its first non-empty line, so leading empty
                 // paragraphs are skipped and the next text is used.
                 string firstLine = (doc.Range(ref blockStartPos, ref blockEndPos).Text ?? "")
-                    .TrimEnd('\r', (char)7)
+                    .TrimEnd('\r', '\x07')
                     .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                     .FirstOrDefault() ?? "";
                 

@@ -38,13 +38,13 @@ namespace WordOllama.lib.Tools
                 return $"[错误] 段落索引 {paraIndex} 越界（文档共 {doc.Paragraphs.Count} 段）。";
             }
 
-            var paragraph = doc.Paragraphs[paraIndex].Range;
+            var paraRange = doc.Paragraphs[paraIndex].Range;
 
             // The range includes the paragraph mark, so a "\r" is appended to keep the paragraph
             // from merging with the next one; the last paragraph keeps the document's final mark.
-            paragraph.Text = newText + (paragraph.End == doc.Content.End ? "" : "\r");
+            paraRange.Text = newText + (paraRange.End == doc.Content.End ? "" : "\r");
 
-            DocumentAgent.FocusOnRange(paragraph, app);
+            DocumentAgent.FocusOnRange(paraRange, app);
             return $"成功替换段落 {paraIndex} 的内容。";
         }
     }

@@ -196,8 +196,8 @@ namespace WordOllama.lib.Tools
                         {
                             // Either the bare number form such as "5.2." or the "第5.2条" form
                             // matches, so the number comes from whichever group succeeded.
-                            string num = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
-                            existingClauses.Add(num);
+                            string clauseNumber = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+                            existingClauses.Add(clauseNumber);
                         }
                     }
                 }
@@ -217,14 +217,14 @@ namespace WordOllama.lib.Tools
             {
                 string text = doc.Paragraphs[i].Range.Text ?? "";
 
-                foreach (var pp in crossRefPatterns)
+                foreach (var refPattern in crossRefPatterns)
                 {
                     try
                     {
                         // Headings are scanned too, so a heading that names its own number is
                         // matched against a set that already contains it.
                         foreach (System.Text.RegularExpressions.Match m in
-                            System.Text.RegularExpressions.Regex.Matches(text, pp.Pattern,
+                            System.Text.RegularExpressions.Regex.Matches(text, refPattern.Pattern,
                                 System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
                             string refNum = m.Groups[1].Value;
@@ -320,9 +320,8 @@ namespace WordOllama.lib.Tools
             findObj.Replacement.ClearFormatting();
             findObj.Replacement.Text = newText;
 
-            // Only the first occurrence inside the paragraph is replaced, despite the variable
-            // name.
-            object replaceAll = Word.WdReplace.wdReplaceOne;
+            // Only the first occurrence inside the paragraph is replaced.
+            object replaceOne = Word.WdReplace.wdReplaceOne;
             object missing = Type.Missing;
 
             // Because Find was taken from the paragraph range and does not wrap, the search is
@@ -330,7 +329,7 @@ namespace WordOllama.lib.Tools
             bool found = findObj.Execute(
                 ref missing, ref missing, ref missing, ref missing,
                 ref missing, ref missing, ref missing, ref missing,
-                ref missing, ref missing, ref replaceAll,
+                ref missing, ref missing, ref replaceOne,
                 ref missing, ref missing, ref missing, ref missing);
 
             if (!found)
