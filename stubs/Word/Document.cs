@@ -95,19 +95,19 @@ namespace Microsoft.Office.Interop.Word
         {
             string old = Text.Substring(s, e - s);
             if (TrackRevisions) Revisions.Log.Add(new Revisions.Edit { Start = s, Length = text.Length, Old = old });
-            int pi = ParagraphIndex(s), k = old.Count(c => c == '\r'), m = text.Count(c => c == '\r');
-            string first = _styles[pi], last = _styles[pi + k];
-            _styles.RemoveRange(pi, k + 1);
-            _styles.InsertRange(pi, Enumerable.Repeat(first, m).Concat(new[] { last }));
+            int paragraph = ParagraphIndex(s), removedMarks = old.Count(c => c == '\r'), insertedMarks = text.Count(c => c == '\r');
+            string first = _styles[paragraph], last = _styles[paragraph + removedMarks];
+            _styles.RemoveRange(paragraph, removedMarks + 1);
+            _styles.InsertRange(paragraph, Enumerable.Repeat(first, insertedMarks).Concat(new[] { last }));
             Text = Text.Substring(0, s) + text + Text.Substring(e);
             _bounds = null;
-            int d = text.Length - (e - s);
+            int shift = text.Length - (e - s);
             foreach (var w in _ranges)
             {
                 if (!w.TryGetTarget(out var r) || r == owner) continue;
                 int rs = r.Start, re = r.End;
-                r.Start = rs >= e ? rs + d : rs > s ? s : rs;
-                r.End = re > e || (re == e && (s < e || rs == re)) ? re + d : Math.Min(re, s);
+                r.Start = rs >= e ? rs + shift : rs > s ? s : rs;
+                r.End = re > e || (re == e && (s < e || rs == re)) ? re + shift : Math.Min(re, s);
             }
         }
     }
