@@ -133,12 +133,9 @@ namespace WordOllama.Forms
                 }
                 else
                 {
-                    string endPoint = AppConfig.Instance.ChatGPTEndPoint;
-                    string apiKey = AppConfig.Instance.ChatGPTKey;
-                    string model = AppConfig.Instance.ChatGPTModel;
                     // A new client is built on every send, so endpoint, key or model changes in
                     // the settings take effect on the next message.
-                    var chatGPTClient = new OpenAIFunctions.ChatGPTClient(endPoint, apiKey, model);
+                    var chatGPTClient = new OpenAIFunctions.ChatGPTClient(AppConfig.Instance.ChatGPTEndPoint, AppConfig.Instance.ChatGPTKey, AppConfig.Instance.ChatGPTModel);
                     reply = await chatGPTClient.ChatGPTChatAsync(messagesToSend, null);
                 }
 

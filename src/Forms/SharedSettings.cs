@@ -157,11 +157,7 @@ namespace WordOllama.Forms
             set { if (AppConfig.Instance != null) { AppConfig.Instance.IMGModel = value; AppConfig.Save(); } }
         }
 
-        /// <summary>
-        /// The public names IMGEndPint and HTMLEndPint differ from the AppConfig fields they map to
-        /// (IMGEndPoint, HTMLEndPoint). Callers use the names as spelled here.
-        /// </summary>
-        public static string IMGEndPint
+        public static string IMGEndPoint
         {
             get => AppConfig.Instance?.IMGEndPoint ?? "";
             set { if (AppConfig.Instance != null) { AppConfig.Instance.IMGEndPoint = value; AppConfig.Save(); } }
@@ -188,7 +184,7 @@ namespace WordOllama.Forms
             set { if (AppConfig.Instance != null) { AppConfig.Instance.HTMLModel = value; AppConfig.Save(); } }
         }
 
-        public static string HTMLEndPint
+        public static string HTMLEndPoint
         {
             get => AppConfig.Instance?.HTMLEndPoint ?? "";
             set { if (AppConfig.Instance != null) { AppConfig.Instance.HTMLEndPoint = value; AppConfig.Save(); } }

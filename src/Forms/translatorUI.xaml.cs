@@ -29,21 +29,21 @@ namespace WordOllama.Forms
                 // IsNullOrEmpty rather than IsNullOrWhiteSpace.
                 if (!String.IsNullOrEmpty(language) && !String.IsNullOrEmpty(originalText))
                 {
-                    string systemPrompt;
+                    string prompt;
                     if (ComparisonModeToggle.IsChecked == true)
                     {
                         // In comparison mode the prompt asks for alternating source and
                         // translation lines, paragraph by paragraph. The example shows the
                         // expected layout.
-                        systemPrompt = "你是一台翻译器。你擅长把各类语言翻译成地道的" + language + "。你需要以上下对照模式输出翻译结果，输入文段为复数段落时，逐段输出结果。参考示例：\n[输入]\n生命短暂\n自由永恒\n[输出]\n生命短暂\nLife is short\n自由永恒\nFreedom is eternal\n\n现在请翻译以下文本：\n" + originalText;
+                        prompt = "你是一台翻译器。你擅长把各类语言翻译成地道的" + language + "。你需要以上下对照模式输出翻译结果，输入文段为复数段落时，逐段输出结果。参考示例：\n[输入]\n生命短暂\n自由永恒\n[输出]\n生命短暂\nLife is short\n自由永恒\nFreedom is eternal\n\n现在请翻译以下文本：\n" + originalText;
                     }
                     else
                     {
-                        systemPrompt = "你是一台翻译器。你擅长把各类语言翻译成地道的" + language + "。你只输出翻译后的文本结果。参考示例：\n输入：\n生命短暂\n输出：Life is short\n现在请翻译以下文本：\n输入:" + originalText + "\n输出:";
+                        prompt = "你是一台翻译器。你擅长把各类语言翻译成地道的" + language + "。你只输出翻译后的文本结果。参考示例：\n输入：\n生命短暂\n输出：Life is short\n现在请翻译以下文本：\n输入:" + originalText + "\n输出:";
                     }
-                    // The instructions and the source text are sent together as the system prompt
+                    // The instructions and the source text are sent together as the prompt
                     // argument. The two trailing nulls pass no further input.
-                    var result = await Globals.ThisAddIn.GenerateModelSeletor(systemPrompt,null, null);
+                    var result = await Globals.ThisAddIn.GenerateModelSeletor(prompt,null, null);
                     // An empty or null result is treated as a failure, and the previous output is
                     // left in place.
                     if (!string.IsNullOrEmpty(result))

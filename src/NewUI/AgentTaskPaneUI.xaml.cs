@@ -90,7 +90,7 @@ namespace WordOllama.NewUI
             {
                 if (System.Windows.Clipboard.ContainsImage())
                 {
-                    var image = (BitmapSource)System.Windows.Clipboard.GetImage();
+                    var image = System.Windows.Clipboard.GetImage();
                     if (image != null)
                     {
                         ShowPastePreview(image);
@@ -273,7 +273,7 @@ namespace WordOllama.NewUI
             commandList.Children.Add(btn);
         }
 
-        private StackPanel CreateCommandItemContent(string cmd, string desc)
+        private StackPanel CreateCommandItemContent(string display, string desc)
         {
             return new StackPanel
             {
@@ -283,7 +283,7 @@ namespace WordOllama.NewUI
                 {
                     new TextBlock
                     {
-                        Text = cmd,
+                        Text = display,
                         FontWeight = FontWeights.SemiBold,
                         FontSize = 13,
                         Width = 90
@@ -479,22 +479,22 @@ namespace WordOllama.NewUI
                 _isWaitingForResponse = false;
                 _cts?.Cancel();
                 AddAgentBubble(Properties.Resources.Agent_Interrupted);
-                var userMsg1 = new ChatItem
+                var interruptMsg = new ChatItem
                 {
                     MessageType = ChatMessageType.User,
                     Message = text
                 };
                 if (!string.IsNullOrEmpty(_pastedImageBase64))
                 {
-                    userMsg1.ImageSource = pastePreviewImage.Source;
-                    userMsg1.ImageBase64 = _pastedImageBase64;
+                    interruptMsg.ImageSource = pastePreviewImage.Source;
+                    interruptMsg.ImageBase64 = _pastedImageBase64;
                 }
-                _chatItems.Add(userMsg1);
+                _chatItems.Add(interruptMsg);
                 txtInput.Text = "";
                 ScrollToEnd();
                 // Copied before RemovePasteImage clears the field, because the deferred restart
                 // runs after the clear.
-                var pendingImage1 = _pastedImageBase64;
+                var pendingImage = _pastedImageBase64;
                 RemovePasteImage();
                 // The restart waits 300 ms at background priority so the cancelled run can unwind
                 // first. Its finally block also clears _isRunning and PendingImageBase64, which is
@@ -504,8 +504,8 @@ namespace WordOllama.NewUI
                 {
                     await Task.Delay(300);
                     _isRunning = false;
-                    if (!string.IsNullOrEmpty(pendingImage1))
-                        WordOllama.lib.DocumentAgent.PendingImageBase64 = pendingImage1;
+                    if (!string.IsNullOrEmpty(pendingImage))
+                        WordOllama.lib.DocumentAgent.PendingImageBase64 = pendingImage;
                     ExecuteAgent(text);
                 }, System.Windows.Threading.DispatcherPriority.Background);
                 return;

@@ -38,7 +38,7 @@ namespace WordOllama.NewUI
             OnlineModels = newSetting.ChatGPTModels;
 
             IMGAPIKEY.Password = SharedSettings.IMGAPIKEY;
-            IMGEndPoint.Text = SharedSettings.IMGEndPint;
+            IMGEndPoint.Text = SharedSettings.IMGEndPoint;
             IMGModel.Text = SharedSettings.IMGModel;
 
             // Any stored mode other than "Global", including an empty one, opens with the
@@ -141,10 +141,10 @@ namespace WordOllama.NewUI
             {
                 // The "IMG" argument picks the picture settings saved by Save_btn_Click. A null
                 // reply is turned into a readable message instead of being shown as blank text.
-                string chatai = await Globals.ThisAddIn.GenerateModelSeletor(prompt, base64Image, "IMG");
-                if (chatai != null)
+                string reply = await Globals.ThisAddIn.GenerateModelSeletor(prompt, base64Image, "IMG");
+                if (reply != null)
                 {
-                    return chatai;
+                    return reply;
                 }
                 else
                 {
@@ -209,7 +209,7 @@ namespace WordOllama.NewUI
         private void Save_btn_Click(object sender, RoutedEventArgs e)
         {
             SharedSettings.IMGModel = IMGModel.Text;
-            SharedSettings.IMGEndPint = IMGEndPoint.Text;
+            SharedSettings.IMGEndPoint = IMGEndPoint.Text;
             SharedSettings.IMGAPIKEY = IMGAPIKEY.Password;
             // Any state other than the global radio button checked, including neither checked, is
             // stored as "Select".

@@ -52,7 +52,7 @@ namespace WordOllama.NewUI
             OnlineModels = newSetting.ChatGPTModels;
 
             HTMLAPIKEY.Password = SharedSettings.HTMLAPIKEY;
-            HTMLEndPoint.Text = SharedSettings.HTMLEndPint;
+            HTMLEndPoint.Text = SharedSettings.HTMLEndPoint;
             HTMLModel.Text = SharedSettings.HTMLModel;
 
             if (SharedSettings.HTMLMode == "Global")
@@ -106,7 +106,7 @@ namespace WordOllama.NewUI
         private void Model_Save_btn_Click(object sender, RoutedEventArgs e)
         {
             SharedSettings.HTMLModel = HTMLModel.Text;
-            SharedSettings.HTMLEndPint = HTMLEndPoint.Text;
+            SharedSettings.HTMLEndPoint = HTMLEndPoint.Text;
             SharedSettings.HTMLAPIKEY = HTMLAPIKEY.Password;
             SharedSettings.HTMLMode = HTMLGlobalModel.IsChecked == true ? "Global" : "Select";
             HTMLModelNow.Text = HTMLGlobalModel.IsChecked == true ? Properties.Resources.当前模型全局模式 : Properties.Resources.当前模型 + HTMLModel.Text;
@@ -159,8 +159,7 @@ namespace WordOllama.NewUI
             {
                 try
                 {
-                    string htmlContent = File.ReadAllText(fileInfo.Path);
-                    selectedHtmlContentTextBox.Text = htmlContent;
+                    selectedHtmlContentTextBox.Text = File.ReadAllText(fileInfo.Path);
                 }
                 catch (Exception ex)
                 {
@@ -182,7 +181,7 @@ namespace WordOllama.NewUI
                 });
 
                 // 原始提示词
-                string content = Properties.Resources.你是一名全栈专家擅长为用户生成所需的HTML5应用你生成的应用应该有专业的HTML5CSS和JavaScript你需要全部输出成完整的HTML不要把CSS和JS分开文件输出页面应该是自适应的你输出的应该以Html代码为格式除了注释外不要生成任何说明文字以下为用户需求 + promptTextBox.Text;
+                string prompt = Properties.Resources.你是一名全栈专家擅长为用户生成所需的HTML5应用你生成的应用应该有专业的HTML5CSS和JavaScript你需要全部输出成完整的HTML不要把CSS和JS分开文件输出页面应该是自适应的你输出的应该以Html代码为格式除了注释外不要生成任何说明文字以下为用户需求 + promptTextBox.Text;
 
                 if (string.IsNullOrWhiteSpace(promptTextBox.Text))
                 {
@@ -192,15 +191,15 @@ namespace WordOllama.NewUI
 
                 // Passing null for the image and "HTML" selects the settings saved on this
                 // window's model tab.
-                string chatai = await Globals.ThisAddIn.GenerateModelSeletor(content, null, "HTML");
+                string reply = await Globals.ThisAddIn.GenerateModelSeletor(prompt, null, "HTML");
 
-                if (!string.IsNullOrWhiteSpace(chatai))
+                if (!string.IsNullOrWhiteSpace(reply))
                 {
                     // Markdown code fences are removed so the reply can be saved and run as a
                     // plain HTML page. Only the fence markers are dropped; any text outside them
                     // stays.
-                    chatai = chatai.Replace("```html", "").Replace("```", "");
-                    htmlCodeTextBox.Text = chatai;
+                    reply = reply.Replace("```html", "").Replace("```", "");
+                    htmlCodeTextBox.Text = reply;
                 }
                 else
                 {

@@ -224,14 +224,14 @@ namespace WordOllama.NewUI
         /// Inverse of GetOriginalFunction. Keep it in step with
         /// CustomPrompt.GetTransformedFunction.
         /// </summary>
-        private string GetTransformedFunction(string Function)
+        private string GetTransformedFunction(string originalFunction)
         {
-            switch (Function)
+            switch (originalFunction)
             {
                 case "插入": return "In";
                 case "插入并对比": return "InDiff";
                 case "批注": return "CM";
-                default: return Function;
+                default: return originalFunction;
             }
         }
 
@@ -239,7 +239,7 @@ namespace WordOllama.NewUI
         {
             // Drops only rows whose three fields are all empty. Because Function defaults to "插入",
             // a row with an empty name and prompt still passes and is written.
-            var jsonArray = JsonConvert.SerializeObject(CustomPrompts.Where(prompt => !string.IsNullOrEmpty(prompt.Name) || !string.IsNullOrEmpty(prompt.Prompt) || !string.IsNullOrEmpty(prompt.Function)).Select(prompt => new
+            var json = JsonConvert.SerializeObject(CustomPrompts.Where(prompt => !string.IsNullOrEmpty(prompt.Name) || !string.IsNullOrEmpty(prompt.Prompt) || !string.IsNullOrEmpty(prompt.Function)).Select(prompt => new
             {
                 Name = prompt.Name,
                 Prompt = prompt.Prompt,
@@ -248,7 +248,7 @@ namespace WordOllama.NewUI
             // Creates the folder on first save and does nothing if it already exists.
             Directory.CreateDirectory(Path.GetDirectoryName(jsonFilePath));
             // Overwrites the whole file with the current list.
-            File.WriteAllText(jsonFilePath, jsonArray);
+            File.WriteAllText(jsonFilePath, json);
         }
 
         private void GetPromptTextLength_And_SetHelperText(object sender, TextChangedEventArgs e)

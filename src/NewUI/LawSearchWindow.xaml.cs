@@ -56,7 +56,7 @@ namespace WordOllama.NewUI
                 + "law=" + Uri.EscapeDataString(lawName)
                 + "&article=" + Uri.EscapeDataString(formattedNum);
 
-            var logText = $"法条：{lawName} {formattedNum}";
+            var queryLabel = $"法条：{lawName} {formattedNum}";
 
             btnSearch.IsEnabled = false;
             lblStatus.Text = "查询中，请稍候...";
@@ -88,11 +88,11 @@ namespace WordOllama.NewUI
                         Category = dataToken["category"]?.ToString() ?? ""
                     });
 
-                    lblStatus.Text = $"查询成功 ({logText})";
+                    lblStatus.Text = $"查询成功 ({queryLabel})";
                 }
                 else
                 {
-                    lblStatus.Text = $"未找到相关内容 ({logText})";
+                    lblStatus.Text = $"未找到相关内容 ({queryLabel})";
                 }
             }
             catch (Exception ex)
@@ -142,8 +142,8 @@ namespace WordOllama.NewUI
             // Units stop at 千, so the result is correct only up to 9999.
             if (number == 0) return "零";
 
-            string[] d = { "零", "一", "二", "三", "四", "五", "六", "七", "八", "九" };
-            string[] b = { "", "十", "百", "千" };
+            string[] digits = { "零", "一", "二", "三", "四", "五", "六", "七", "八", "九" };
+            string[] units = { "", "十", "百", "千" };
 
             string result = "";
             string s = number.ToString();
@@ -167,11 +167,11 @@ namespace WordOllama.NewUI
                 // gives 一百一十.
                 if (digit == 1 && pos == 1 && len == 2)
                 {
-                    result += b[pos];
+                    result += units[pos];
                     continue;
                 }
 
-                result += d[digit] + b[pos];
+                result += digits[digit] + units[pos];
             }
 
             return result;

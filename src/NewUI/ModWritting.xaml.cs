@@ -114,7 +114,7 @@ namespace WordOllama.NewUI
         {
             try
             {
-                var _prompt = "原文本：\n" + InputTextBox.Text + "\n请按以下需求修改原文本,只需要输出修改后的文本结果，不需要客套说话。需求：\n" + PromptBox.Text + "\n 修改结果输出:";
+                var prompt = "原文本：\n" + InputTextBox.Text + "\n请按以下需求修改原文本,只需要输出修改后的文本结果，不需要客套说话。需求：\n" + PromptBox.Text + "\n 修改结果输出:";
                 // Both views are cleared before the await, so the previous result is not shown
                 // while the request runs.
                 OutputTextBox.Clear();
@@ -123,7 +123,7 @@ namespace WordOllama.NewUI
 
                 
                 // Get the response from the AI model
-                var res = await Globals.ThisAddIn.GenerateModelSeletor(_prompt);
+                var res = await Globals.ThisAddIn.GenerateModelSeletor(prompt);
                 OutputTextBox.Text = res;
                 OutputTextBox.ScrollToEnd();
 

@@ -44,7 +44,7 @@ namespace WordOllama.NewUI {
             }
 
             try {
-                string prompt_content =
+                string prompt =
                     "你现在是一名经验丰富的中国高级法官,负责在庭审前的调查阶段对案件进行全面审查。你的目标是通过提出深入、有针对性的问题,帮助识别案件中可能存在的法律漏洞、事实矛盾或证据不足,从而完善诉讼准备工作。\n" +
                     "请按以下步骤进行:\n" +
                     $"a) 仔细阅读并分析所提供的{type}文本。\n" +
@@ -78,7 +78,7 @@ namespace WordOllama.NewUI {
 
                 // Only failures from building the prompt or from this model call reach the catch
                 // below; both null and empty answers take the empty-result branch.
-                var answer = await Globals.ThisAddIn.GenerateModelSeletor(prompt_content, null, null);
+                var answer = await Globals.ThisAddIn.GenerateModelSeletor(prompt, null, null);
 
                 if (!string.IsNullOrEmpty(answer)) {
                     this.ResponseBox.Text = "以下为模拟法庭调查问题：\n" + answer;

@@ -97,7 +97,7 @@ namespace WordOllama.NewUI
 
             // Checked means the light theme, so the toggle must stay in step with
             // ToggleTheme_Click.
-            ThemeToggleBtn.IsChecked = (Forms.SharedSettings.themeType == "Light") ? true : false;
+            ThemeToggleBtn.IsChecked = Forms.SharedSettings.themeType == "Light";
             // Ollama Config
             LoadOllamaLocalModels();
             OllamaModelDetails.ItemsSource = OllamaModels;
@@ -438,8 +438,8 @@ namespace WordOllama.NewUI
                 {
                     // An empty list serialises to an empty JSON array. WriteAllText does not
                     // create the WordOllama folder, so a missing folder ends up in the catch.
-                    var jsonArray = JsonConvert.SerializeObject(new List<ChatGPTModelInfo>(), Formatting.Indented);
-                    File.WriteAllText(filePath, jsonArray);
+                    var json = JsonConvert.SerializeObject(new List<ChatGPTModelInfo>(), Formatting.Indented);
+                    File.WriteAllText(filePath, json);
                 }
             }
             catch (Exception ex)
@@ -605,10 +605,10 @@ namespace WordOllama.NewUI
             try
             {
                 // 将JArray转换为JSON字符串
-                string jsonArray = ChatGPTModelsJson.ToString(Newtonsoft.Json.Formatting.Indented);
+                string json = ChatGPTModelsJson.ToString(Newtonsoft.Json.Formatting.Indented);
 
                 // 将JSON字符串写入文件
-                File.WriteAllText(filePath, jsonArray);
+                File.WriteAllText(filePath, json);
             }
             catch (Exception ex)
             {
@@ -741,9 +741,9 @@ namespace WordOllama.NewUI
             SharedSettings.ChatGPTKey = ChatGPTAPIKey.Password;
             SharedSettings.ChatGPTModel = ChatGPTModel.Text;
             // Empty, non-numeric, zero or negative input leaves the earlier value in place.
-            if (int.TryParse(OnlineContextWindow.Text, out int ocw) && ocw > 0)
+            if (int.TryParse(OnlineContextWindow.Text, out int onlineContextWindow) && onlineContextWindow > 0)
             {
-                SharedSettings.OnlineContextWindow = ocw;
+                SharedSettings.OnlineContextWindow = onlineContextWindow;
             }
 
             // Save reasoning config
@@ -991,10 +991,10 @@ namespace WordOllama.NewUI
             FileInfo[] files = dir.GetFiles();
             foreach (FileInfo file in files)
             {
-                string tempPath = Path.Combine(destDirName, file.Name);
+                string destFilePath = Path.Combine(destDirName, file.Name);
                 // overwrite is false, so an existing file at the destination throws. That aborts
                 // the whole move, and the source folder is not deleted.
-                file.CopyTo(tempPath, false);
+                file.CopyTo(destFilePath, false);
             }
 
             if (copySubDirs)
@@ -1002,8 +1002,8 @@ namespace WordOllama.NewUI
                 DirectoryInfo[] dirs = dir.GetDirectories();
                 foreach (DirectoryInfo subdir in dirs)
                 {
-                    string tempPath = Path.Combine(destDirName, subdir.Name);
-                    DirectoryCopy(subdir.FullName, tempPath, copySubDirs);
+                    string destSubDirPath = Path.Combine(destDirName, subdir.Name);
+                    DirectoryCopy(subdir.FullName, destSubDirPath, copySubDirs);
                 }
             }
         }
@@ -1014,8 +1014,8 @@ namespace WordOllama.NewUI
             {
                 // Only a true result flips the stored mode, which keeps SharedSettings and
                 // OllamaNetModeNow in step.
-                bool state = ResetEnvironment("OLLAMA_HOST");
-                if (state)
+                bool succeeded = ResetEnvironment("OLLAMA_HOST");
+                if (succeeded)
                 {
                     SharedSettings.OllamaNetMode = false;
                     OllamaNetModeNow = false;
@@ -1023,8 +1023,8 @@ namespace WordOllama.NewUI
             }
             else
             {
-                bool state = SetEnvironment("OLLAMA_HOST", "0.0.0.0");
-                if (state)
+                bool succeeded = SetEnvironment("OLLAMA_HOST", "0.0.0.0");
+                if (succeeded)
                 {
                     SharedSettings.OllamaNetMode = true;
                     OllamaNetModeNow = true;

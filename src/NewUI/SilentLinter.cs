@@ -115,7 +115,7 @@ namespace WordOllama.NewUI
             }
             if (doc == null) return;
 
-            await OnDocumentBeforeSaveAsync(doc);
+            await ReviewChangedParagraphsAsync(doc);
         }
 
         public void CaptureSnapshot()
@@ -160,7 +160,7 @@ namespace WordOllama.NewUI
             }
         }
 
-        public async Task OnDocumentBeforeSaveAsync(Document doc)
+        public async Task ReviewChangedParagraphsAsync(Document doc)
         {
             if (!IsEnabled) return;
 
@@ -255,7 +255,6 @@ namespace WordOllama.NewUI
                 if (paraCount == 0 || !_hasSnapshot) return changed;
 
                 int midIdx = 1;
-                int endIdx;
                 try
                 {
                     var sel = _app.Selection;
@@ -291,7 +290,7 @@ namespace WordOllama.NewUI
                 // Up to 31 paragraphs around the cursor. With 100 paragraphs, midIdx 20 checks
                 // 5..35 and midIdx 3 checks 1..18.
                 int startIdx = Math.Max(1, midIdx - 15);
-                endIdx = Math.Min(paraCount, midIdx + 15);
+                int endIdx = Math.Min(paraCount, midIdx + 15);
 
                 for (int i = startIdx; i <= endIdx; i++)
                 {

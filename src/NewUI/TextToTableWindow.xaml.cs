@@ -75,8 +75,7 @@ namespace WordOllama.NewUI
             {
                 // A file containing JSON null deserializes to null and is replaced by an empty
                 // list.
-                var loadedTemplates = JsonConvert.DeserializeObject<ObservableCollection<TableTemplate>>(File.ReadAllText(dataFilePath)) ?? new ObservableCollection<TableTemplate>();
-                Templates = new ObservableCollection<TableTemplate>(loadedTemplates);
+                Templates = JsonConvert.DeserializeObject<ObservableCollection<TableTemplate>>(File.ReadAllText(dataFilePath)) ?? new ObservableCollection<TableTemplate>();
             }
             // The grid edits these same TableTemplate objects, so changes take effect in memory at
             // once but reach disk only through Save or Delete.

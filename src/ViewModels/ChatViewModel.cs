@@ -99,8 +99,7 @@ namespace WordOllama.ViewModels
                     result = await client.ChatGPTChatAsync(messageList, null);
                 }
 
-                var assistantMsg = new ChatMessage { Role = ChatRole.Assistant, Content = result };
-                Messages.Add(assistantMsg);
+                Messages.Add(new ChatMessage { Role = ChatRole.Assistant, Content = result });
                 ResponseReceived?.Invoke(result);
                 StatusMessage = Properties.Resources.AI空闲中;
             }
