@@ -23,7 +23,7 @@ namespace WordOllama
         private List<CustomPrompt> _customPrompts = new List<CustomPrompt>();
         internal NotifyIcon notifyIcon;
 
-        private static readonly string CustomPromptsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama", "OneClickCustomPrompts.json");
+        private static readonly string CustomPromptsPath = Path.Combine(AppConfig.ConfigDir, "OneClickCustomPrompts.json");
 
         private void Ribbon1_Load(object sender, RibbonUIEventArgs e)
         {

@@ -41,7 +41,7 @@ namespace WordOllama
             // Callers dereference AppConfig.Instance unchecked, so it is loaded before any UI.
             var config = AppConfig.Instance;
             // WriteAllText does not create the settings folder, so it is made here once.
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama"));
+            Directory.CreateDirectory(AppConfig.ConfigDir);
             if (config.LinterEnabled)
             {
                 StartSilentLinter();
