@@ -1286,21 +1286,8 @@ namespace WordOllama.NewUI
             _mcpServers.Clear();
             try
             {
-                if (System.IO.File.Exists(_mcpConfigPath))
-                {
-                    var json = System.IO.File.ReadAllText(_mcpConfigPath);
-                    var arr = Newtonsoft.Json.Linq.JArray.Parse(json);
-                    foreach (var item in arr)
-                    {
-                        _mcpServers.Add(new McpServerConfig
-                        {
-                            Name = item["name"]?.ToString() ?? "",
-                            Command = item["command"]?.ToString() ?? "",
-                            Args = item["args"]?.ToString() ?? "",
-                            Enabled = item["enabled"]?.ToObject<bool>() ?? true
-                        });
-                    }
-                }
+                foreach (var server in McpToolManager.ReadConfigs(_mcpConfigPath))
+                    _mcpServers.Add(server);
             }
             catch (Exception ex)
             {

@@ -65,23 +65,12 @@ namespace WordOllama.lib
         private static McpToolManager LoadConfigAndConnect()
         {
             var manager = new McpToolManager();
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama", "mcp-servers.json");
+            string path = Path.Combine(AppConfig.ConfigDir, "mcp-servers.json");
             var configs = new List<McpServerConfig>();
             try
             {
-                if (File.Exists(path))
-                {
-                    foreach (var item in JArray.Parse(File.ReadAllText(path)))
-                    {
-                        configs.Add(new McpServerConfig
-                        {
-                            Name = item["name"]?.ToString() ?? "",
-                            Command = item["command"]?.ToString() ?? "",
-                            Args = item["args"]?.ToString() ?? "",
-                            Enabled = item["enabled"]?.ToObject<bool>() ?? true
-                        });
-                    }
-                }
+                foreach (var config in ReadConfigs(path))
+                    configs.Add(config);
             }
             catch (Exception ex)
             {
@@ -130,6 +119,24 @@ namespace WordOllama.lib
                 }
             }
             return manager;
+        }
+
+        /// <summary>
+        /// 逐项读取 mcp-servers.json（文件不存在时为空）；格式错误在枚举到该处时抛出，已读出的项保留。
+        /// </summary>
+        internal static IEnumerable<McpServerConfig> ReadConfigs(string path)
+        {
+            if (!File.Exists(path)) yield break;
+            foreach (var item in JArray.Parse(File.ReadAllText(path)))
+            {
+                yield return new McpServerConfig
+                {
+                    Name = item["name"]?.ToString() ?? "",
+                    Command = item["command"]?.ToString() ?? "",
+                    Args = item["args"]?.ToString() ?? "",
+                    Enabled = item["enabled"]?.ToObject<bool>() ?? true
+                };
+            }
         }
 
         /// <summary>
