@@ -162,7 +162,7 @@ namespace WordOllama.ViewModels
         }
 
         /// <summary>The folder CreateHTML saves its apps in.</summary>
-        private static string HtmlsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama", "HTMLS");
+        private static string HtmlsFolder => Path.Combine(lib.AppConfig.ConfigDir, "HTMLS");
 
         private void SaveHtml()
         {

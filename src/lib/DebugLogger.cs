@@ -8,8 +8,7 @@ namespace WordOllama.lib
     /// </summary>
     public static class DebugLogger
     {
-        private static readonly string LogDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WordOllama");
-        private static readonly object _lock = new object();
+                private static readonly object _lock = new object();
 
         /// <summary>追加一个带时间、类别和标题的日志块</summary>
         public static void LogBlock(string category, string title, string content)
@@ -18,8 +17,8 @@ namespace WordOllama.lib
             {
                 lock (_lock)
                 {
-                    Directory.CreateDirectory(LogDir);
-                    File.AppendAllText(Path.Combine(LogDir, "debug.log"),
+                    Directory.CreateDirectory(AppConfig.ConfigDir);
+                    File.AppendAllText(Path.Combine(AppConfig.ConfigDir, "debug.log"),
                         $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{category}] {title}\n{content}\n\n");
                 }
             }
